@@ -110,7 +110,7 @@ public sealed class AccountPanel : ContentControl
         var message = Message();
         string submitLabel = mode == Mode.Register ? L.T("acct.startTrial", "Start Free Trial")
             : mode == Mode.SignIn ? L.T("acct.signIn", "Sign in") : L.T("acct.sendLink", "Send Reset Link");
-        var submit = DS.BigButton(submitLabel, mode == Mode.Forgot ? "\uE8BD" : mode == Mode.Register ? "\uE7C1" : "\uE77B", prominent: true, onClick: Submit);
+        var submit = DS.BigButton(submitLabel, mode == Mode.Forgot ? "\uE8BD" : mode == Mode.Register ? "\uE7C1" : "\uE77B", prominent: true, action: Submit);
 
         void Refresh()
         {

@@ -121,7 +121,7 @@ internal static class AiPages
     /// <summary>How Improve Text and Translate reach the model, plus the way to change it.</summary>
     private static Border ServiceLine(SettingsWindow w, string title, string? detail)
     {
-        var change = DS.BigButton(L.T("ai.change", "AI Service…"), "\uE950", emphasized: false, () => w.Show(SettingsPage.AiService), height: 30);
+        var change = DS.BigButton(L.T("ai.change", "AI Service…"), "\uE950", prominent: false, () => w.Show(SettingsPage.AiService), minHeight: 30);
 
         var lines = new List<UIElement> { DS.Row(DS.Text(title, 13, FontWeights.SemiBold, null, true), change, 12) };
         if (detail is not null) lines.Add(DS.Caption(detail, 11));
@@ -240,7 +240,7 @@ internal static class AiPages
         }
 
         // save is assigned only after SyncKey exists, which is why SyncKey null-checks it.
-        save = DS.BigButton(L.T("imp.saveKey", "Save"), "\uE73E", emphasized: false, () => SaveKey(), height: 30);
+        save = DS.BigButton(L.T("imp.saveKey", "Save"), "\uE73E", prominent: false, () => SaveKey(), minHeight: 30);
         keyBox.PasswordChanged += (_, _) => SyncKey();
         SyncKey();
 
@@ -331,7 +331,7 @@ internal static class AiPages
         DockPanel.SetDock(resultIcon, Dock.Left);
         result.Children.Add(resultIcon);
         result.Children.Add(resultText);
-        test = DS.FlatButton(testLabel, DS.Tint(0.06), DS.Tint(0.11), RunTest, new CornerRadius(12), new Thickness(14, 0, 14, 0), height: 30);
+        test = DS.FlatButton(testLabel, DS.Tint(0.06), DS.Tint(0.11), RunTest, new CornerRadius(12), new Thickness(14, 0, 14, 0), minHeight: 30);
         test.Width = 200;
         DS.AutomationName(test, L.T("imp.test", "Test connection"));
         var testRow = new DockPanel();
@@ -401,7 +401,7 @@ internal static class AiPages
                         if (confirmReset) { confirmReset = false; usage.Reset(); }
                         else confirmReset = true;
                         Fill();
-                    }, new CornerRadius(6), new Thickness(4, 2, 4, 2), height: 0);
+                    }, new CornerRadius(6), new Thickness(4, 2, 4, 2), minHeight: 0);
             }
 
             //  Month and all time sit side by side: "what is this month

@@ -594,7 +594,7 @@ public static class DS
 
     /// <summary>Radio row: accent ring when selected, plain ring otherwise.</summary>
     public static Button RadioRow(string title, bool on, Action pick, UIElement? trailing = null,
-        bool enabled = true)
+        bool enabled = true, bool truncate = false)
     {
         var ring = new Grid { Width = 18, Height = 18 };
         // A 5.5 px stroke inside an 18 px ring leaves a white centre of about 7 px across. The
@@ -605,7 +605,7 @@ public static class DS
             StrokeThickness = on ? 5.5 : 1.5,
             Fill = on ? Brushes.White : Brushes.Transparent,
         });
-        var label = Text(title, 13, on ? FontWeights.SemiBold : FontWeights.Normal);
+        var label = Text(title, 13, on ? FontWeights.SemiBold : FontWeights.Normal, wrap: !truncate);
         label.Margin = new Thickness(10, 0, 0, 0);
         var content = new DockPanel();
         DockPanel.SetDock(ring, Dock.Left);

@@ -20,7 +20,7 @@ public sealed class PracticeWindow : Window
     /// </summary>
     private readonly List<string> sent = new();
     private readonly StackPanel sentList = VStack(6);
-    private readonly StackPanel analysis = VStack();
+    private readonly StackPanel analysis = VStack(0);
     private readonly StackPanel inspector = VStack(14);
     private readonly ContentControl banner = new();
 
@@ -225,7 +225,7 @@ public sealed class PracticeWindow : Window
             from.Width = 150;
             var to = Text(detection?.Converted ?? "—", 13, FontWeights.SemiBold);
             to.Width = 150;
-            var row = Row(HStack(8, from, Glyph("\uE72A", 11, DS.Secondary), to), Tag(verdict, tint, emphasized: true), 12);
+            var row = Row(HStack(8, from, Glyph("\uE72A", 11, DS.Secondary), to), Tag(verdict, tint, filled: true), 12);
             row.Margin = new Thickness(4, 6, 4, 6);
             analysis.Children.Add(row);
         }
@@ -256,7 +256,7 @@ public sealed class PracticeWindow : Window
             Info(L.T("ins.engine", "Engine"), StatusTitle(app.State)),
             Info(L.T("ins.layout", "Keyboard"), app.LayoutName(app.CurrentLayoutId) ?? "—"),
             Info(L.T("ins.app", "Field"), snap.AppName ?? "—"),
-            Row(Caption(L.T("ins.enter", "Enter"), 12), Tag(enter, enterTint, emphasized: true), 12),
+            Row(Caption(L.T("ins.enter", "Enter"), 12), Tag(enter, enterTint, filled: true), 12),
             Info(L.T("ins.lastEnter", "Last Enter"), snap.LastEnterDecision ?? "—")), 14);
         inspector.Children.Add(engine);
 

@@ -3,7 +3,6 @@ namespace LayoutFix.App.Ui;
 // The pages of the Settings window.
 
 using LayoutFix.Core;
-using LayoutFix.Diagnostics;
 using LayoutFix.Windows;
 using System.Windows;
 using System.Windows.Automation;

@@ -60,7 +60,7 @@ public static class SettingsPages
                                      IsEnabled = s.SoundEnabled, VerticalAlignment = VerticalAlignment.Center };
         volume.ValueChanged += (_, e) => s.SoundVolume = e.NewValue;
         DS.AutomationName(volume, L.T("set.volume", "Volume"));
-        var test = DS.BigButton(L.T("set.test", "Test"), "\uE768", false, app.PlayAlert, height: 30);
+        var test = DS.BigButton(L.T("set.test", "Test"), "\uE768", false, app.PlayAlert, minHeight: 30);
         // The Test button follows the Sound switch too. Both are updated again when the switch
         // changes.
         test.IsEnabled = s.SoundEnabled;
@@ -72,7 +72,7 @@ public static class SettingsPages
                              s.LaunchAtLogin, v => s.LaunchAtLogin = v)),
             DS.Section(null,
                 DS.Row(DS.Caption(AppController.VersionLine, 13),
-                       DS.BigButton(L.T("menu.about", "About LayoutFix"), "\uE946", false, app.ShowAbout, height: 30))),
+                       DS.BigButton(L.T("menu.about", "About LayoutFix"), "\uE946", false, app.ShowAbout, minHeight: 30))),
             DS.Section(L.T("set.popups", "Pop-up messages"),
                 DS.SwitchRow(L.T("set.popupsOn", "Show a message next to the text when LayoutFix corrects a word or holds Enter"),
                              s.ShowPopups, v => s.ShowPopups = v),
@@ -120,7 +120,7 @@ public static class SettingsPages
             Updater.Phase.Failed => u.Error ?? L.T("upd.failed", "The update didn't complete."),
             _ => L.F("upd.current", "You have LayoutFix %@.", AppController.Version),
         };
-        var check = DS.BigButton(L.T("upd.checkNow", "Check Now"), "\uE895", false, () => u.Check(manual: true), height: 30);
+        var check = DS.BigButton(L.T("upd.checkNow", "Check Now"), "\uE895", false, () => u.Check(manual: true), minHeight: 30);
         // Check Now is disabled while a check or a download is already running.
         check.IsEnabled = u.State is not (Updater.Phase.Checking or Updater.Phase.Downloading);
         var status = DS.Row(DS.Text(statusText, 13,
@@ -131,7 +131,7 @@ public static class SettingsPages
         if (u.State is Updater.Phase.Available or Updater.Phase.Ready && u.Available is not null)
         {
             var install = DS.BigButton(L.F("upd.install", "Install %@ and Restart", u.Available.Version),
-                                       "\uE7C1", prominent: true, u.InstallNow, height: 34);
+                                       "\uE7C1", prominent: true, u.InstallNow, minHeight: 34);
             install.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             versionRows.Add(install);
         }
@@ -182,7 +182,7 @@ public static class SettingsPages
         var s = app.Settings;
         // helpOpen is true in Auto mode. The two switches that follow the radio rows are enabled
         // only then.
-        var helpOpen = s.CorrectionMode == CorrectionMode.Auto;
+        var helpOpen = s.CorrectionMode == CorrectionMode.AutoCorrect;
         // A stack of links to the pages it points at.
         var more = DS.VStack(4);
         foreach (var page in new[] { SettingsPage.Languages, SettingsPage.Enter, SettingsPage.Apps, SettingsPage.Words })
@@ -204,9 +204,9 @@ public static class SettingsPages
             DS.Section(L.T("set.correction", "When a layout mistake is likely"),
                 DS.VStack(0,
                     DS.RadioRow(L.T("set.mode.auto", "Correct automatically, then switch with the shortcut"),
-                                helpOpen, () => { s.CorrectionMode = CorrectionMode.Auto; w.Refresh(); }),
+                                helpOpen, () => { s.CorrectionMode = CorrectionMode.AutoCorrect; w.Refresh(); }),
                     DS.RadioRow(L.T("set.mode.confirm", "Alert and confirm — the shortcut corrects and switches"),
-                                !helpOpen, () => { s.CorrectionMode = CorrectionMode.Confirm; w.Refresh(); })),
+                                !helpOpen, () => { s.CorrectionMode = CorrectionMode.AlertAndConfirm; w.Refresh(); })),
                 DS.SwitchRow(L.T("set.autoSuggest", "Correct likely matches right away too (recommended — fixes the first word of a sentence)"),
                              s.AutoCorrectSuggestions, v => s.AutoCorrectSuggestions = v, helpOpen),
                 DS.SwitchRow(L.T("set.autoSwitch", "Switch the keyboard after every correction (even a single word)"),
@@ -333,7 +333,7 @@ public static class SettingsPages
         // none of the rows below and keeps Switch now disabled.
         string? chosen = lang == "en" ? s.PreferredA : s.LanguageLayouts.TryGetValue(lang, out var p) ? p : "";
         var switchNow = DS.BigButton(L.T("setup.switchNow", "Switch now"), "\uE8AB", false,
-                                     () => app.SelectLayout(chosen), height: 30);
+                                     () => app.SelectLayout(chosen), minHeight: 30);
         // Switch now is offered only when a layout has been chosen and it is not the one already
         // active.
         switchNow.IsEnabled = chosen.Length > 0 && app.CurrentLayoutId != chosen;
@@ -348,7 +348,7 @@ public static class SettingsPages
         if (installed.Count == 0)
         {
             panel.Children.Add(DS.Text(L.F("setup.noKeyboardWin", "Add a %@ keyboard to Windows in Settings › Time & language › Language & region, and it appears here.", L.Language(lang)),
-                                       11.5, tone: DS.B(DS.Warning)));
+                                       11.5, color: DS.B(DS.Warning)));
             panel.Children.Add(DS.LinkButton(L.T("setup.openLanguageSettings", "Open Language & region settings"), OpenLanguageSettings, "\uE71B"));
         }
         else
@@ -440,7 +440,7 @@ public static class SettingsPages
         // "Add App": merges the chosen programs into the list and remembers each one's file, since there is no open
         // window to get its name or icon from.
         var add = DS.BigButton(L.T("set.addApp", "Add App…"), "\uE710", prominent: true,
-                               () => { if (AddApps(app)) w.Refresh(); }, height: 34);
+                               () => { if (AddApps(app)) w.Refresh(); }, minHeight: 34);
         add.Width = 140;
         var list = DS.VStack(10, DS.Row(DS.Caption(L.T("set.appsListHelpWin", "Open apps are listed automatically. Add any other app by choosing its program file (.exe)."), 11.5), add));
         foreach (var row in rows)
@@ -603,7 +603,7 @@ public static class SettingsPages
         foreach (var (lang, word) in words)
         {
             var remove = DS.BigButton(L.T("set.remove", "Remove"), "\uE738", false,
-                                      () => { s.RemoveKeptWord(word, lang); w.Refresh(); }, height: 28);
+                                      () => { s.RemoveKeptWord(word, lang); w.Refresh(); }, minHeight: 28);
             list.Add(DS.Row(DS.HStack(8, DS.Text(word, 13, null, null, false), DS.Caption(L.Language(lang))), remove));
         }
         var input = new WpfTextBox
@@ -622,7 +622,7 @@ public static class SettingsPages
             input.Text = "";
             w.Refresh();
         }
-        var addButton = DS.BigButton(L.T("set.addWord", "Add"), "\uE710", prominent: true, add, height: 30);
+        var addButton = DS.BigButton(L.T("set.addWord", "Add"), "\uE710", prominent: true, add, minHeight: 30);
         // The Enter press is marked handled, so it goes no further than adding the words.
         input.KeyDown += (_, e) => { if (e.Key == Key.Return) { e.Handled = true; add(); } };
         DS.AutomationName(input, L.T("set.addWordField", "Word to keep as typed"));
