@@ -138,7 +138,7 @@ public sealed class Detector
         else
         {
             score = 0;
-            reasons.Add($"Not {target} as converted");
+            reasons.Add($"Doesn't read as {target}");
         }
 
         int typedRank = Rank(from.Language, word);
