@@ -186,9 +186,10 @@ public sealed class TypingEngine(Detector detector)
             if (f.Detached || pending || text.Length - f.End > 1) Notify(new Notice.CannotCorrectHere(), null, null);
             else Correct(f, text.ToString(f.End, text.Length - f.End), viaEnter: false, doSwitch: true, null);
         }
-        else if (pending && wordLayout != null && Best(text.ToString(wordStart, text.Length - wordStart), wordLayout) is { } d)
+        else if (pending && wordLayout != null && text.ToString(wordStart, text.Length - wordStart) is var word
+                 && Best(word, wordLayout) is { } d)
         {
-            var w = new Flag(wordStart, d.Original, d.Converted, d.From, d.To, SuspectStateKind.Unresolved);
+            var w = new Flag(wordStart, word, d.Converted, d.From, d.To, SuspectStateKind.Unresolved);
             suspects.Add(w);
             Correct(w, "", viaEnter: false, doSwitch: true, null);
         }
