@@ -261,7 +261,8 @@ public sealed class TypingEngine(Detector detector)
             var f = blocking.Find(f => f.Kind == SuspectStateKind.Correcting) ?? blocking[^1];
             var reason = f.Kind == SuspectStateKind.Correcting ? BlockReason.Verifying
                 : f.Detached ? BlockReason.Detached : BlockReason.Flagged;
-            Notify(new Notice.EnterBlocked(reason, f.Original, f.Converted), f.To.Id, f.From);
+            // A correction being checked is no new mistake, so it doesn't alert.
+            Notify(new Notice.EnterBlocked(reason, f.Original, f.Converted), f.To.Id, reason == BlockReason.Verifying ? null : f.From);
             lastEnter = "Blocked: " + reason switch
             {
                 BlockReason.Verifying => "verifying correction",
