@@ -57,7 +57,10 @@ public sealed class LayoutRegistry
     /// <summary>The layouts of a language code.</summary>
     public IEnumerable<KeyboardLayout> LayoutsFor(string language) => All.Where(l => l.Language == language);
     /// <summary>The layout with a Windows layout id, or null.</summary>
-    public KeyboardLayout? ById(string id) => All.FirstOrDefault(l => string.Equals(l.Id, id, StringComparison.OrdinalIgnoreCase));
+    public KeyboardLayout? ById(string id) => All.FirstOrDefault(l => string.Equals(l.Id, id, StringComparison.OrdinalIgnoreCase))
+        // Windows has several layouts for one language ("0002040D" is Hebrew (Standard)); the last
+        // four digits name the language, and its table here stands for all of them.
+        ?? All.FirstOrDefault(l => id.Length == 8 && l.Id.EndsWith(id[4..], StringComparison.OrdinalIgnoreCase));
     /// <summary>The first layout with a key that types <paramref name="c"/>, or null.</summary>
     public KeyboardLayout? Typing(char c) => All.FirstOrDefault(l => l.KeyOf(c) is not null);
 }

@@ -365,9 +365,15 @@ public sealed class TypingEngine(Detector detector)
         return capsLock || twoCaps ? char.ToUpperInvariant(w[0]) + w[1..].ToLowerInvariant() : null;
     }
 
-    private Detection? Best(string word, KeyboardLayout layout) =>
-        detector.Analyze(word, layout, config.Sensitivity, config.PreferredLayoutIDs)
+    private Detection? Best(string word, KeyboardLayout layout)
+    {
+        // LayoutFix works with English and the language the user picked: once layouts are chosen,
+        // only their languages are converted into.
+        var chosen = config.PreferredLayoutIDs.Select(detector.Registry.ById).OfType<KeyboardLayout>().Select(l => l.Language).ToHashSet();
+        return detector.Analyze(word, layout, config.Sensitivity, config.PreferredLayoutIDs)
+            .Where(a => chosen.Count == 0 || chosen.Contains(a.Target.Language))
             .Select(a => a.Detection).FirstOrDefault(d => d != null);
+    }
 
     /// <summary>Letters, digits and marks belong to a word; so does punctuation whose key types a
     /// letter in another language's layout (the user's chosen ones, when they include one).</summary>

@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using LayoutFix.App.Ui;
+using LayoutFix.Core;
 using LayoutFix.Windows;
 
 namespace LayoutFix.App;
