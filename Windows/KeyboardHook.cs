@@ -27,7 +27,9 @@ public sealed unsafe class KeyboardHook : IDisposable
     /// <summary>A key pressed with Ctrl, Alt or Win held (Ctrl+Alt only with the left Alt, since Ctrl with
     /// the right Alt is AltGr, which types); true swallows it.</summary>
     public Func<Hotkey, bool>? Chord { get; set; }
-    /// <summary>The text a key typed, in the layout of the window in front, and that layout's id.</summary>
+    /// <summary>The text a key typed (with Shift, Caps Lock or AltGr), in the layout of the window in
+    /// front, and that layout's id. A dead key reports nothing, and the key after it reports what it
+    /// types on its own.</summary>
     public Action<string, string>? Typed { get; set; }
     /// <summary>Backspace without Ctrl, Alt or Win.</summary>
     public Action? Backspace { get; set; }
@@ -106,14 +108,14 @@ public sealed unsafe class KeyboardHook : IDisposable
         if (recorder is { } record)
         {
             recorder = null;
-            Swallow(k.vkCode, win);
+            Swallow(k.vkCode, mods);
             // Delivered after the hook returns: the recorder redraws and probes the shortcut, which is
             // too slow for a hook.
             dispatcher.InvokeAsync(() => record(new Hotkey(mods, keyCode)));
             return true;
         }
         bool chord = (mods & (Modifiers.Ctrl | Modifiers.Alt | Modifiers.Win)) != 0;
-        if (chord && Chord?.Invoke(new Hotkey(mods, keyCode)) == true) { Swallow(k.vkCode, win); return true; }
+        if (chord && Chord?.Invoke(new Hotkey(mods, keyCode)) == true) { Swallow(k.vkCode, mods); return true; }
         switch (k.vkCode)
         {
             case 0x0D: // Enter, the main one and the keypad's
@@ -141,10 +143,10 @@ public sealed unsafe class KeyboardHook : IDisposable
         return false;
     }
 
-    private void Swallow(uint vk, bool win)
+    private void Swallow(uint vk, Modifiers mods)
     {
         swallowed.Add(vk);
-        if (win) TextInjector.Mask();
+        if ((mods & (Modifiers.Alt | Modifiers.Win)) != 0) TextInjector.Mask();
     }
 
     private static bool Held(int vk) => Native.GetAsyncKeyState(vk) < 0;

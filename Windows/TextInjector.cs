@@ -58,9 +58,9 @@ public static unsafe class TextInjector
         Send(keys);
     }
 
-    /// <summary>Presses and releases a key that does nothing. When the hook swallows a key while a
-    /// Windows key is held, the Windows key's release would otherwise look like a lone press and open
-    /// Start.</summary>
+    /// <summary>Presses and releases a key that does nothing. When the hook swallows a key while Alt or a
+    /// Windows key is held, that key's release would otherwise look like a lone press and open Start or
+    /// the app's menu.</summary>
     internal static void Mask() => Send([Key(VK_MASK, 0), Key(VK_MASK, KEYEVENTF_KEYUP)]);
 
     private static void Chord(char letter)
@@ -84,8 +84,10 @@ public static unsafe class TextInjector
 
     private static void Send(Native.INPUT[] keys)
     {
+        // SendInput stops short only when input is blocked; a higher-privilege window in front drops the
+        // keys without saying so, which the callers notice when the text doesn't show up.
         fixed (Native.INPUT* p = keys)
             if (Native.SendInput((uint)keys.Length, p, sizeof(Native.INPUT)) != keys.Length)
-                Diag.Log("input: Windows refused the keystrokes (blocked by a higher-privilege window?)", dedupe: true);
+                Diag.Log("input: Windows blocked the keystrokes", dedupe: true);
     }
 }
