@@ -58,6 +58,17 @@ public static unsafe class Native
     [DllImport(User)] public static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
     [DllImport(User)] public static extern nint GetForegroundWindow();
     [DllImport(User)] public static extern uint GetWindowThreadProcessId(nint hwnd, out uint pid);
+
+    /// <summary>What a GUI thread shows: the window that holds its text caret, and the caret's
+    /// rectangle in that window's client pixels.</summary>
+    public struct GUITHREADINFO
+    {
+        public int cbSize, flags;
+        public nint hwndActive, hwndFocus, hwndCapture, hwndMenuOwner, hwndMoveSize, hwndCaret;
+        public RECT rcCaret;
+    }
+    [DllImport(User)] public static extern bool GetGUIThreadInfo(uint thread, ref GUITHREADINFO info);
+    [DllImport(User)] public static extern bool ClientToScreen(nint hwnd, ref POINT point);
     [DllImport(User, EntryPoint = "MapVirtualKeyExW")]
     public static extern uint MapVirtualKeyEx(uint code, uint mapType, nint hkl);
     [DllImport(User, SetLastError = true)] public static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint vk);

@@ -119,3 +119,9 @@ public sealed class Switch : ToggleButton
         }
     }
 }
+
+/// <summary>The grid the language tiles sit in: three to a row unless Columns says otherwise.</summary>
+public sealed class UniformGrid3 : UniformGrid
+{
+    public UniformGrid3() => Columns = 3;
+}

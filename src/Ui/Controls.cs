@@ -257,9 +257,9 @@ public static class HotkeyConflicts
         // user presses also arrives as Alt, and a recorded chord may fire mid-typing.
         if (hk.Modifiers.Contains(LayoutFix.Core.Modifiers.Ctrl) && hk.Modifiers.Contains(LayoutFix.Core.Modifiers.Alt) && !hk.Modifiers.Contains(LayoutFix.Core.Modifiers.Win))
         {
-            // & binds before |, so this is Ctrl, plus Shift when the chord has it. Alt is left
-            // out.
-            LayoutFix.Core.Modifiers altGr = LayoutFix.Core.Modifiers.Ctrl | hk.Modifiers & LayoutFix.Core.Modifiers.Shift;
+            // & binds before |, so this is Ctrl+Alt, plus Shift when the chord has it: the state
+            // AltGr gives the layout. Win is left out.
+            LayoutFix.Core.Modifiers altGr = LayoutFix.Core.Modifiers.Ctrl | LayoutFix.Core.Modifiers.Alt | hk.Modifiers & LayoutFix.Core.Modifiers.Shift;
             foreach (LayoutFix.Windows.WindowsKeyboardLayout layout in layouts)
             {
                 // A non-zero dead after Translate means a dead key rather than a typed character,
