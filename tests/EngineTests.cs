@@ -54,6 +54,17 @@ public class EngineTests
     }
 
     [Fact]
+    public void OnlyTheChosenLanguagesAreConvertedInto()
+    {
+        Start();
+        engine.Typed("ghbdtn ", En);
+        Assert.Empty(edits);
+        // Windows' Hebrew (Standard) layout has an id of its own; what it types is still Hebrew.
+        engine.Typed("יקךךם ", "0002040D");
+        Assert.Equal("hello ", Assert.Single(edits).Type);
+    }
+
+    [Fact]
     public void AlertAndConfirmHoldsEnterUntilKept()
     {
         Start(CorrectionMode.AlertAndConfirm);
