@@ -1,3 +1,4 @@
+// STAND-IN: not part of the program. The LayoutFix website's routes; see the summary below.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
