@@ -13,35 +13,21 @@ namespace LayoutFix.App;
 /// </summary>
 internal sealed class CaretLanguage : Window
 {
-    private const int WS_EX_NOACTIVATE = 0x08000000, WS_EX_TRANSPARENT = 0x20;
+    private const int WS_EX_TRANSPARENT = 0x20;
     private readonly SettingsStore settings;
     private readonly Func<IEnumerable<WindowsKeyboardLayout>> layouts;
     private readonly TextBlock label = DS.Text("", 12, FontWeights.Bold, Brushes.White, wrap: false);
     private readonly System.Windows.Threading.DispatcherTimer hide = new() { Interval = TimeSpan.FromSeconds(1.2) };
     private string? lastId;
-    private IntPtr hwnd;
 
     public CaretLanguage(SettingsStore settings, Func<IEnumerable<WindowsKeyboardLayout>> layouts)
     {
         this.settings = settings;
         this.layouts = layouts;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowActivated = false;
-        ShowInTaskbar = false;
-        ResizeMode = ResizeMode.NoResize;
-        SizeToContent = SizeToContent.WidthAndHeight;
+        // Clicks pass through the label to the field under it.
+        MessageWindow.Float(this, MessageWindow.WS_EX_NOACTIVATE | WS_EX_TRANSPARENT);
         Content = new Border { Background = DS.BrandBrush, CornerRadius = new CornerRadius(6), Padding = new Thickness(6, 1, 6, 2), Child = label };
         hide.Tick += (_, _) => { hide.Stop(); Hide(); };
-        SourceInitialized += (_, _) =>
-        {
-            hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            var ex = (int)Native.GetWindowLongPtr(hwnd, Native.GWL_EXSTYLE);
-            // Clicks pass through the label to the field under it.
-            Native.SetWindowLongPtr(hwnd, Native.GWL_EXSTYLE, new IntPtr(ex | Native.WS_EX_TOPMOST | Native.WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE | WS_EX_TRANSPARENT));
-        };
         var poll = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         poll.Tick += (_, _) =>
         {
@@ -65,7 +51,7 @@ internal sealed class CaretLanguage : Window
         label.Text = code switch { "he" => "עב", "ru" => "РУ", "ar" => "ع", _ => code.ToUpperInvariant() };
         if (!IsVisible) Show();
         UpdateLayout();
-        Native.SetWindowPos(hwnd, Native.HWND_TOPMOST, caret.X, caret.Y + 4, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
+        Native.SetWindowPos(new System.Windows.Interop.WindowInteropHelper(this).Handle, Native.HWND_TOPMOST, caret.X, caret.Y + 4, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
         hide.Stop();
         hide.Start();
     }

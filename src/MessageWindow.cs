@@ -46,7 +46,7 @@ public static class HudKinds
 /// </summary>
 internal sealed class MessageWindow : Window
 {
-    private const int WS_EX_NOACTIVATE = 0x08000000;
+    internal const int WS_EX_NOACTIVATE = 0x08000000;
     private readonly SettingsStore settings;
     private readonly TextBlock icon = DS.Glyph("", 15, DS.Primary);
     private readonly TextBlock headline = DS.Text("", 13, FontWeights.SemiBold);
@@ -54,19 +54,13 @@ internal sealed class MessageWindow : Window
     private readonly CheckBox mute = new() { FontFamily = DS.Font, FontSize = 11, Foreground = DS.Secondary };
     private readonly System.Windows.Threading.DispatcherTimer hideTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private HudKind kind;
-    private IntPtr hwnd;
+    /// <summary>0 until the window is first shown.</summary>
+    private IntPtr hwnd => new System.Windows.Interop.WindowInteropHelper(this).Handle;
 
     public MessageWindow(SettingsStore settings)
     {
         this.settings = settings;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowActivated = false;
-        ShowInTaskbar = false;
-        ResizeMode = ResizeMode.NoResize;
-        SizeToContent = SizeToContent.WidthAndHeight;
+        Float(this, WS_EX_NOACTIVATE);
         FontFamily = DS.Font;
 
         mute.Content = L.T("hud.mute", "Don't show this kind of message again");
@@ -101,11 +95,26 @@ internal sealed class MessageWindow : Window
             },
         };
         hideTimer.Tick += (_, _) => { hideTimer.Stop(); Hide(); };
-        SourceInitialized += (_, _) =>
+    }
+
+    /// <summary>Makes a window a frameless, transparent popup that stays on top, out of Alt+Tab and
+    /// the taskbar, and never takes focus; exStyle adds window styles to that.</summary>
+    internal static void Float(Window w, int exStyle)
+    {
+        w.WindowStyle = WindowStyle.None;
+        // WPF allows a transparent window only when WindowStyle is None.
+        w.AllowsTransparency = true;
+        w.Background = Brushes.Transparent;
+        w.Topmost = true;
+        w.ShowActivated = false;
+        w.ShowInTaskbar = false;
+        w.ResizeMode = ResizeMode.NoResize;
+        w.SizeToContent = SizeToContent.WidthAndHeight;
+        w.SourceInitialized += (_, _) =>
         {
-            hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            nint hwnd = new System.Windows.Interop.WindowInteropHelper(w).Handle;
             var ex = (int)Native.GetWindowLongPtr(hwnd, Native.GWL_EXSTYLE);
-            Native.SetWindowLongPtr(hwnd, Native.GWL_EXSTYLE, new IntPtr(ex | Native.WS_EX_TOPMOST | Native.WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE));
+            Native.SetWindowLongPtr(hwnd, Native.GWL_EXSTYLE, new IntPtr(ex | Native.WS_EX_TOPMOST | Native.WS_EX_TOOLWINDOW | exStyle));
         };
     }
 
