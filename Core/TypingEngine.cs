@@ -287,7 +287,8 @@ public sealed class TypingEngine(Detector detector)
     private bool EndWord(string sep, bool enter, bool hold)
     {
         int start = wordStart;
-        bool held = Check(start, text.ToString(start, text.Length - start - sep.Length), sep, enter, !enter || hold);
+        // In a password field a mistake is only told of: the engine never retypes it on its own there.
+        bool held = Check(start, text.ToString(start, text.Length - start - sep.Length), sep, enter, !password && (!enter || hold));
         wordStart = text.Length;
         return held;
     }

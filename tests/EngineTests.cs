@@ -65,6 +65,22 @@ public class EngineTests
     }
 
     [Fact]
+    public void APasswordIsRetypedOnlyByTheShortcut()
+    {
+        Start(caps: true);
+        engine.Focus("notepad.exe", password: true);
+        engine.Typed("akuo! tHIS ", En);
+        Assert.Empty(edits);
+        Assert.Equal(new Notice.Unresolved("akuo", "שלום", false), Last);
+
+        Assert.False(engine.Enter(Modifiers.None));
+        Assert.Equal(new Notice.UnprotectedMistake(UnavailableReason.SecureField, "akuo", "שלום"), Last);
+        engine.Typed("akuo!", En);
+        engine.CorrectionShortcut();
+        Assert.Equal(new EngineEdit(5, "שלום!", He, "שלום"), Assert.Single(edits));
+    }
+
+    [Fact]
     public void AlertAndConfirmHoldsEnterUntilKept()
     {
         Start(CorrectionMode.AlertAndConfirm);
