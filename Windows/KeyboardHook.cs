@@ -120,7 +120,7 @@ public sealed unsafe class KeyboardHook : IDisposable
         {
             case 0x0D: // Enter, the main one and the keypad's
                 if (Enter?.Invoke(mods) != true) return false;
-                swallowed.Add(k.vkCode);
+                Swallow(k.vkCode, mods);
                 return true;
             case 0x08 when !chord:
                 Backspace?.Invoke();
