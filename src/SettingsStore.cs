@@ -398,6 +398,23 @@ public sealed class SettingsStore
     public List<string> ChosenLayoutIDs => new[] { PreferredA }.Concat(OtherLayoutIDs)
         .Where(id => id.Length > 0).ToList();
 
+    /// <summary>
+    /// The chosen layouts, and for each picked language (English and OtherLanguages) with none
+    /// chosen yet, its installed layout (installed: Windows layout ids), else its table's id. The
+    /// engine converts only between the languages of these.
+    /// </summary>
+    private List<string> EngineLayoutIDs(IEnumerable<string> installed)
+    {
+        var registry = new LayoutRegistry();
+        string? Language(string id) => registry.ById(id)?.Language;
+        var ids = ChosenLayoutIDs;
+        foreach (var lang in OtherLanguages.Prepend("en"))
+            if (!ids.Any(id => Language(id) == lang)
+                && installed.Concat(registry.LayoutsFor(lang).Select(l => l.Id)).FirstOrDefault(id => Language(id) == lang) is { } id)
+                ids.Add(id);
+        return ids;
+    }
+
     // MARK: - Hotkeys
 
     public Hotkey CorrectionHotkey
@@ -591,7 +608,7 @@ public sealed class SettingsStore
     /// EngineConfig. "layoutfix-ui" is always excluded, whatever the user lists, and both app sets
     /// match without regard to case.
     /// </summary>
-    public EngineConfig EngineConfig() => new()
+    public EngineConfig EngineConfig(IEnumerable<string> installed) => new()
     {
         Enabled = Enabled,
         CorrectionMode = CorrectionMode,
@@ -604,7 +621,7 @@ public sealed class SettingsStore
         BlockControlEnterEquivalents = BlockControlEnter,
         BlockEnterOnSuggestions = BlockOnSuggestions,
         TrustUntrackedVerification = TrustUnverifiable,
-        PreferredLayoutIDs = ChosenLayoutIDs,
+        PreferredLayoutIDs = EngineLayoutIDs(installed),
         MainLanguage = MainLanguage,
         CorrectionHotkey = CorrectionHotkey,
         KeepHotkey = KeepHotkey,

@@ -120,12 +120,28 @@ public class SettingsStoreTests : IDisposable
         s.OtherLanguages = ["he"];
         s.LanguageLayouts = new() { ["he"] = "0000040D" };
         s.BlockControlEnter = false;
-        var c = s.EngineConfig();
+        var c = s.EngineConfig([]);
         Assert.Equal(CorrectionMode.AlertAndConfirm, c.CorrectionMode);
         Assert.Contains("notepad.exe", c.ExcludedBundleIDs);
         Assert.Contains("layoutfix-ui", c.ExcludedBundleIDs);
         Assert.Equal(["00000409", "0000040D"], c.PreferredLayoutIDs);
         Assert.False(c.BlockControlEnterEquivalents);
+    }
+
+    [Fact]
+    public void APickedLanguageWithoutAChosenLayoutIsStillTheOneConvertedInto()
+    {
+        var s = new SettingsStore();
+        s.PreferredA = "00000409";
+        s.OtherLanguages = ["he"];
+        // Windows has Hebrew under another layout id, and Russian too, which wasn't picked.
+        var c = s.EngineConfig(["00000419", "0002040D"]);
+        Assert.Equal(["00000409", "0002040D"], c.PreferredLayoutIDs);
+        var engine = new TypingEngine(new Detector()) { Config = c, Active = true };
+        var edits = new List<EngineEdit>();
+        engine.Edit += edits.Add;
+        engine.Typed("ghbdtn akuo ", "00000409");
+        Assert.Equal("שלום ", Assert.Single(edits).Type);
     }
 
     [Fact]
