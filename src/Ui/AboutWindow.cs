@@ -24,7 +24,7 @@ public sealed class AboutWindow : Window
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Padding = new Thickness(20),
-            Content = DS.Card(WhatsNew.Panel(), 16),
+            Content = WhatsNew.Panel(),
         });
         Content = layout;
     }
