@@ -170,7 +170,7 @@ internal static class AiPages
         // and says, in words, where the text will go.
         TextBox? address = null;
         // Only these two providers get an address box. For the rest, address stays null and the
-        // default base URL is used.
+        // address Improve Text uses (improveBaseURLs, else the default base URL) is used.
         if (provider is LlmProvider.Community or LlmProvider.Ollama)
         {
             address = Field(s.ImproveBaseUrls.TryGetValue(raw, out var a) ? a : "");
@@ -294,10 +294,11 @@ internal static class AiPages
                     //  to be remembered; Save would have done this anyway.
                     SaveKey();
                 }
-                // An empty model box means the provider default, and an empty or absent address
-                // means the default base URL.
+                // An empty model box means the provider default, and an empty address box the
+                // default base URL; without an address box, the address Improve Text uses.
                 var modelText = model.Text.Trim().Length is 0 ? LlmProviders.DefaultModel(provider) : model.Text.Trim();
-                var baseUrl = address is null || address.Text.Trim().Length is 0 ? LlmProviders.DefaultBaseUrl(provider) : address.Text.Trim();
+                var baseUrl = address is null ? s.ImproveBaseUrl(provider)
+                    : address.Text.Trim().Length is 0 ? LlmProviders.DefaultBaseUrl(provider) : address.Text.Trim();
                 // The key is read back from the store rather than from the box. If SaveKey just
                 // failed, the test runs with whatever key was stored before, or with none. The
                 // prompt is the saved ImprovePrompt.
