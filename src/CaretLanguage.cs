@@ -45,7 +45,7 @@ internal sealed class CaretLanguage : Window
     public void Flash()
     {
         if (!settings.CaretLanguage || MessageWindow.CaretPoint() is not { } caret) return;
-        string? id = lastId ?? WindowsKeyboardLayout.CurrentId();
+        string? id = WindowsKeyboardLayout.CurrentId();
         string? code = layouts().FirstOrDefault(l => l.Id == id)?.LanguageCode;
         if (code is null) return;
         label.Text = code switch { "he" => "עב", "ru" => "РУ", "ar" => "ع", _ => code.ToUpperInvariant() };
