@@ -98,6 +98,9 @@ public sealed class SettingsWindow : Window
         _ => DS.Purple,
     };
 
+    /// <summary>The page shown.</summary>
+    public SettingsPage Page => page;
+
     /// <summary>Opens the window on the page, or brings it forward and switches to it.</summary>
     public void Show(SettingsPage page)
     {
