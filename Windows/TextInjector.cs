@@ -23,12 +23,12 @@ public static unsafe class TextInjector
     /// <summary>Ctrl+A.</summary>
     public static void SelectAll() => Chord('A');
 
-    /// <summary>Whether Shift, Ctrl, Alt or a Windows key is physically down; an injected Ctrl+V would
-    /// combine with them.</summary>
-    public static bool ModifiersHeld()
+    /// <summary>Whether Shift (unless left out), Ctrl, Alt or a Windows key is physically down; an
+    /// injected Ctrl+V would combine with them.</summary>
+    public static bool ModifiersHeld(bool shift = true)
     {
         foreach (int vk in (ReadOnlySpan<int>)[VK_SHIFT, VK_CONTROL, VK_MENU, VK_LWIN, VK_RWIN])
-            if (Native.GetAsyncKeyState(vk) < 0) return true;
+            if ((shift || vk != VK_SHIFT) && Native.GetAsyncKeyState(vk) < 0) return true;
         return false;
     }
 

@@ -450,13 +450,14 @@ internal static class TextActions
         catch (Exception e) { Diag.Log("clipboard: restore failed (" + e.GetType().Name + ")"); }
     }
 
-    /// <summary>Held shortcut modifiers would combine with an injected Ctrl+C/Ctrl+V into different keys.</summary>
-    public static async Task AfterModifiersReleased()
+    /// <summary>Held shortcut modifiers would combine with an injected Ctrl+C/Ctrl+V into different keys.
+    /// With shift false, a held Shift is not waited for.</summary>
+    public static async Task AfterModifiersReleased(bool shift = true)
     {
         // The wait for modifiers ends after 1.5 s even if a key is still held; the extra 50 ms
         // lets the release register.
         long deadline = Environment.TickCount64 + 1500;
-        while (TextInjector.ModifiersHeld() && Environment.TickCount64 < deadline) { await Task.Delay(30); }
+        while (TextInjector.ModifiersHeld(shift) && Environment.TickCount64 < deadline) { await Task.Delay(30); }
         await Task.Delay(50);
     }
 
