@@ -4,7 +4,7 @@ namespace LayoutFix.App;
 
 /// <summary>
 /// Owns the translation result window, created on first use. A failure is
-/// logged and the window dropped, because this is reached from a hotkey with
+/// logged and the window closed and dropped, because this is reached from a hotkey with
 /// no caller left to show a message.
 /// </summary>
 internal sealed class TranslationPanel
@@ -22,8 +22,9 @@ internal sealed class TranslationPanel
         catch (Exception e)
         {
             Diag.Log("translation window failed: " + e.GetType().Name);
-            // Dropping the window means the next Show builds a new one instead of reusing one that
-            // failed.
+            // Closing and dropping the window means the next Show builds a new one instead of
+            // reusing one that failed, and leaves no hidden window behind.
+            window?.Close();
             window = null;
         }
     }

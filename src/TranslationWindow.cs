@@ -94,6 +94,8 @@ internal sealed class TranslationWindow : Window
         hideTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(45) };
         // Stopping here keeps the timer from ticking again while the window is hidden.
         hideTimer.Tick += (_, _) => { hideTimer.Stop(); Hide(); };
+        // A closed window can't be hidden, so its countdown ends with it.
+        Closed += (_, _) => hideTimer.Stop();
 
         PreviewKeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) Hide(); };
         SourceInitialized += (_, _) =>
@@ -109,14 +111,14 @@ internal sealed class TranslationWindow : Window
 
     // Shows the result. When the window was already visible we keep its position; otherwise we drop it
     // just below the mouse, nudged so it stays on the current monitor's working area.
-    public void ShowResult(string text, string titleText, string detailText, bool rightToLeft)
+    public void ShowResult(string text, string titleText, string? detailText, bool rightToLeft)
     {
         title.Text = titleText;
         body.Text = text;
         body.FlowDirection = rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
         body.TextAlignment = TextAlignment.Left;
         detail.Text = detailText;
-        detail.Visibility = detailText.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+        detail.Visibility = string.IsNullOrEmpty(detailText) ? Visibility.Collapsed : Visibility.Visible;
 
         bool firstShow = !IsVisible;
         if (firstShow) Show();
