@@ -138,7 +138,9 @@ internal static class ApiKeyStore
                 }
             }
         }
-        catch (Exception e) { Diag.Log("ai service: saved keys could not be read (" + e.GetType().Name + ")"); }
+        // A failed read isn't cached, so the next call reads the file again instead of saving over
+        // the keys it couldn't read.
+        catch (Exception e) { Diag.Log("ai service: saved keys could not be read (" + e.GetType().Name + ")"); return result; }
         cache = result;
         return result;
     }

@@ -180,16 +180,17 @@ public sealed class SettingsStore
     private string Str(string k) { try { return root[k]?.GetValue<string>() ?? ""; } catch { return ""; } }
     private double Num(string k) { try { return root[k]?.GetValue<double>() ?? 0; } catch { return 0; } }
     /// <summary>
-    /// Null entries are dropped; the others are read as strings.
+    /// Only strings are read; null entries and other values are dropped.
     /// </summary>
     private List<string> List(string k) =>
-        root[k] is JsonArray a ? a.Select(n => n?.GetValue<string>()).OfType<string>().ToList() : [];
+        root[k] is JsonArray a ? a.Select(n => n is JsonValue v && v.TryGetValue(out string? s) ? s : null).OfType<string>().ToList() : [];
     /// <summary>
-    /// Only scalar values are read; nested objects, arrays and null entries are skipped.
+    /// Only string values are read; numbers, booleans, nested objects, arrays and null entries are
+    /// skipped.
     /// </summary>
     private Dictionary<string, string> Map(string k) =>
         root[k] is JsonObject o
-            ? o.Where(p => p.Value is JsonValue).ToDictionary(p => p.Key, p => p.Value!.GetValue<string>())
+            ? o.Where(p => p.Value is JsonValue v && v.TryGetValue(out string? _)).ToDictionary(p => p.Key, p => p.Value!.GetValue<string>())
             : [];
     /// <summary>
     /// Every public setter goes through here, so each change writes the whole file and fires
@@ -352,9 +353,11 @@ public sealed class SettingsStore
         // so keys dated after today are counted too.
         string from = DayKey(DateTime.Today.AddDays(-(days - 1)));
         int total = 0;
-        foreach (var (k, v) in map)
-            if (string.CompareOrdinal(k, from) >= 0)
-                try { total += v?.GetValue<int>() ?? 0; } catch { }
+        // Under the lock, so a word counted on another thread can't change the object mid-loop.
+        lock (gate)
+            foreach (var (k, v) in map)
+                if (string.CompareOrdinal(k, from) >= 0)
+                    try { total += v?.GetValue<int>() ?? 0; } catch { }
         return total;
     }
 
@@ -570,7 +573,7 @@ public sealed class SettingsStore
     public Dictionary<string, List<string>> KeptWords =>
         root["keptWords"] is JsonObject o
             ? o.ToDictionary(p => p.Key, p => p.Value is JsonArray a
-                ? a.Select(n => n?.GetValue<string>()).OfType<string>().ToList() : [])
+                ? a.Select(n => n is JsonValue v && v.TryGetValue(out string? s) ? s : null).OfType<string>().ToList() : [])
             : [];
 
     public void AddKeptWord(string word, string language, bool always = false)
