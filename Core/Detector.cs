@@ -94,7 +94,7 @@ public sealed class Detector
     /// stronger evidence before it is changed.</summary>
     public string MainLanguage { get; set; } = "";
 
-    /// <summary>Replaces the words the user kept (any language, in their Lowercased form); a kept
+    /// <summary>Replaces the words the user kept (any language, in their lower-case form); a kept
     /// word is never flagged.</summary>
     public void SetKeptWords(IEnumerable<string> words) => kept = words.ToHashSet();
 
@@ -121,7 +121,7 @@ public sealed class Detector
             converted = viaB;
         if (converted is null || converted == word) return null;
 
-        if (kept.Contains(word.Lowercased()) || kept.Contains(Core(word).Lowercased()))
+        if (kept.Contains(word.ToLowerInvariant()) || kept.Contains(Core(word).ToLowerInvariant()))
             return new(word, converted, Confidence.Low, 0, ["You kept this word"], from, to);
 
         var reasons = new List<string>();
@@ -178,7 +178,7 @@ public sealed class Detector
     /// <summary>The word's line in the language's list, or -1; punctuation around it and case
     /// don't count.</summary>
     private static int Rank(string language, string word) =>
-        ranks[language].TryGetValue(Core(word).Lowercased(), out var r) ? r : -1;
+        ranks[language].TryGetValue(Core(word).ToLowerInvariant(), out var r) ? r : -1;
 
     /// <summary>The word without the non-letters at its ends.</summary>
     private static string Core(string word)
@@ -196,7 +196,7 @@ public sealed class Detector
     {
         if (w.Length == 0) return false;
         var last = w.Length - 1;
-        var s = w.Lowercased();
+        var s = w.ToLowerInvariant();
         return language switch
         {
             "en" => s.All(c => c is >= 'a' and <= 'z') && s.IndexOfAny("aeiouy".ToCharArray()) >= 0,

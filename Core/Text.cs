@@ -2,20 +2,17 @@ using System.Globalization;
 
 namespace LayoutFix.Core;
 
-public static class SwiftString
+public static class TextElements
 {
     /// <summary>The text's characters as a reader sees them (grapheme clusters), so a letter with
     /// its points or marks counts as one.</summary>
-    public static List<string> Chars(string text)
+    public static List<string> Of(string text)
     {
         var list = new List<string>();
         var e = StringInfo.GetTextElementEnumerator(text);
         while (e.MoveNext()) list.Add(e.GetTextElement());
         return list;
     }
-
-    /// <summary>The form kept words are stored and compared in.</summary>
-    public static string Lowercased(this string text) => text.ToLowerInvariant();
 }
 
 /// <summary>Which script a character belongs to, judged by its first code point.</summary>

@@ -53,7 +53,7 @@ public struct TranslationCycle
     private static string SourceOf(string text, List<string> languages)
     {
         int hebrew = 0, arabic = 0, cyrillic = 0, latin = 0;
-        foreach (var c in SwiftString.Chars(text))
+        foreach (var c in TextElements.Of(text))
         {
             if (Languages.IsHebrewLetter(c)) hebrew++;
             else if (Languages.IsArabicLetter(c)) arabic++;

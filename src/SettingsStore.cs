@@ -582,8 +582,8 @@ public sealed class SettingsStore
         if (!RememberKept && !always) return;
         var map = KeptWords;
         List<string> list = map.TryGetValue(language, out var l) ? l : [];
-        // Words are stored in their Lowercased form, so the duplicate check compares that form.
-        string w = word.Lowercased();
+        // Words are stored in their lower-case form, so the duplicate check compares that form.
+        string w = word.ToLowerInvariant();
         if (list.Contains(w)) return;
         list.Add(w);
         // Capped at 2000 words, keeping the newest. With 2001 words, the oldest one is dropped.

@@ -46,7 +46,7 @@ public class KeysTests
     [InlineData("hello", "en")]
     public void LetterClassesTellTheScript(string word, string language)
     {
-        var chars = SwiftString.Chars(word);
+        var chars = TextElements.Of(word);
         Assert.Equal(language == "he", chars.All(Languages.IsHebrewLetter));
         Assert.Equal(language == "ar", chars.All(Languages.IsArabicLetter));
         Assert.Equal(language == "ru", chars.All(Languages.IsCyrillicLetter));

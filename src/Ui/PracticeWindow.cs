@@ -195,7 +195,7 @@ public sealed class PracticeWindow : Window
         var first = true;
         foreach (var word in words)
         {
-            var chars = SwiftString.Chars(word);
+            var chars = TextElements.Of(word);
             // Script is picked by priority, not majority: any Hebrew letter makes the word "he"
             // even if it also has Arabic or Cyrillic letters; no letter from these scripts means
             // "en".
