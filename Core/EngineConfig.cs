@@ -31,7 +31,7 @@ public sealed class EngineConfig
     public bool TranslateEnabled { get; init; }
     public Hotkey TranslateHotkey { get; init; } = Hotkeys.DefaultTranslate;
     /// <summary>Apps (exe names) the engine leaves alone.</summary>
-    public HashSet<string> ExcludedBundleIDs { get; init; } = new(StringComparer.OrdinalIgnoreCase);
+    public HashSet<string> ExcludedApps { get; init; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Apps where Enter is never held.</summary>
-    public HashSet<string> EnterProtectionDisabledBundleIDs { get; init; } = new(StringComparer.OrdinalIgnoreCase);
+    public HashSet<string> EnterProtectionDisabledApps { get; init; } = new(StringComparer.OrdinalIgnoreCase);
 }

@@ -91,7 +91,7 @@ public sealed class TypingEngine(Detector detector)
     /// <summary>The last correction made, for reporting it as wrong.</summary>
     public (string Original, string Converted)? LastCorrection { get; private set; }
 
-    private bool Running => active && config.Enabled && !(app != null && config.ExcludedBundleIDs.Contains(app));
+    private bool Running => active && config.Enabled && !(app != null && config.ExcludedApps.Contains(app));
 
     /// <summary>What the engine sees now.</summary>
     public EngineSnapshot Snapshot
@@ -398,7 +398,7 @@ public sealed class TypingEngine(Detector detector)
     /// <summary>Why Enter can't be held here, or null when it can.</summary>
     private UnavailableReason? Unprotected(Modifiers modifiers) =>
         !config.EnterProtection ? UnavailableReason.Global
-        : app != null && config.EnterProtectionDisabledBundleIDs.Contains(app) ? UnavailableReason.App
+        : app != null && config.EnterProtectionDisabledApps.Contains(app) ? UnavailableReason.App
         : password ? UnavailableReason.SecureField
         : modifiers != Modifiers.None && !config.BlockModifiedEnter ? UnavailableReason.ModifiedEnter
         : null;

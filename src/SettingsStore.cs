@@ -633,7 +633,7 @@ public sealed class SettingsStore
         ImproveHotkey = ImproveHotkey,
         TranslateEnabled = TranslateEnabled,
         TranslateHotkey = TranslateHotkey,
-        ExcludedBundleIDs = new(ExcludedApps.Append("layoutfix-ui"), StringComparer.OrdinalIgnoreCase),
-        EnterProtectionDisabledBundleIDs = new(EnterOffApps, StringComparer.OrdinalIgnoreCase),
+        ExcludedApps = new(ExcludedApps.Append("layoutfix-ui"), StringComparer.OrdinalIgnoreCase),
+        EnterProtectionDisabledApps = new(EnterOffApps, StringComparer.OrdinalIgnoreCase),
     };
 }

@@ -122,8 +122,8 @@ public class SettingsStoreTests : IDisposable
         s.BlockControlEnter = false;
         var c = s.EngineConfig([]);
         Assert.Equal(CorrectionMode.AlertAndConfirm, c.CorrectionMode);
-        Assert.Contains("notepad.exe", c.ExcludedBundleIDs);
-        Assert.Contains("layoutfix-ui", c.ExcludedBundleIDs);
+        Assert.Contains("notepad.exe", c.ExcludedApps);
+        Assert.Contains("layoutfix-ui", c.ExcludedApps);
         Assert.Equal(["00000409", "0000040D"], c.PreferredLayoutIDs);
         Assert.False(c.BlockControlEnterEquivalents);
     }

@@ -27,7 +27,7 @@ public class EngineTests
         {
             CorrectionMode = mode, EnterProtection = true, BlockModifiedEnter = blockModified,
             TrustUntrackedVerification = trust, FixCapitalization = caps, PreferredLayoutIDs = [En, He],
-            ExcludedBundleIDs = new(excluded, StringComparer.OrdinalIgnoreCase),
+            ExcludedApps = new(excluded, StringComparer.OrdinalIgnoreCase),
         };
         engine.Active = true;
         engine.Focus(app, password: false);
