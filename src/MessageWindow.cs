@@ -126,12 +126,12 @@ internal sealed class MessageWindow : Window
         this.kind = kind;
         (string glyph, Color color) = kind switch
         {
-            HudKind.Corrected => ("\uE73E", DS.Success),
-            HudKind.Suggestion => ("\uE946", DS.BrandBottom),
-            HudKind.Blocked => ("\uE7BA", DS.Warning),
-            HudKind.Unavailable => ("\uE711", DS.Danger),
-            HudKind.Working => ("\uE895", DS.BrandBottom),
-            _ => ("\uE946", DS.GreyBottom),
+            HudKind.Corrected => (DS.GCheck, DS.Success),
+            HudKind.Suggestion => (DS.GInfo, DS.BrandBottom),
+            HudKind.Blocked => (DS.GWarning, DS.Warning),
+            HudKind.Unavailable => (DS.GQuit, DS.Danger),
+            HudKind.Working => (DS.GSync, DS.BrandBottom),
+            _ => (DS.GInfo, DS.GreyBottom),
         };
         icon.Text = glyph;
         icon.Foreground = DS.B(color);

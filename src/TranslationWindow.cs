@@ -37,9 +37,9 @@ internal sealed class TranslationWindow : Window
 
         // ---- Card ----
         title = DS.Text("", 13, FontWeights.SemiBold, null, true);
-        var icon = DS.Glyph("\uE8C1", 14, DS.B(DS.BrandBottom));
+        var icon = DS.Glyph(DS.GTranslate, 14, DS.B(DS.BrandBottom));
         icon.Margin = new Thickness(0, 0, 8, 0);
-        var closeBtn = DS.FlatButton(DS.Glyph("\uE711", 10, DS.Secondary), System.Windows.Media.Brushes.Transparent, DS.Tint(0.08), Hide, new CornerRadius(6), new Thickness(6));
+        var closeBtn = DS.FlatButton(DS.Glyph(DS.GQuit, 10, DS.Secondary), System.Windows.Media.Brushes.Transparent, DS.Tint(0.08), Hide, new CornerRadius(6), new Thickness(6));
         closeBtn.ToolTip = L.T("tr.closeWin", "Close");
         DS.AutomationName(closeBtn, L.T("tr.closeWin", "Close"));
         closeBtn.VerticalAlignment = VerticalAlignment.Top;

@@ -52,7 +52,7 @@ public sealed class AccountPanel : ContentControl
     /// <summary>In-panel answer to "will my typed text be sent anywhere?".</summary>
     private static UIElement PrivacyNote()
     {
-        var mark = DS.IconTile("\uEA18", DS.Green, size: 28);
+        var mark = DS.IconTile(DS.GShield, DS.Green, size: 28);
         mark.Margin = new Thickness(0, 0, 12, 0);
 
         var row = new DockPanel();
@@ -110,7 +110,7 @@ public sealed class AccountPanel : ContentControl
         var message = Message();
         string submitLabel = mode == Mode.Register ? L.T("acct.startTrial", "Start Free Trial")
             : mode == Mode.SignIn ? L.T("acct.signIn", "Sign in") : L.T("acct.sendLink", "Send Reset Link");
-        var submit = DS.BigButton(submitLabel, mode == Mode.Forgot ? "\uE8BD" : mode == Mode.Register ? "\uE7C1" : "\uE77B", prominent: true, action: Submit);
+        var submit = DS.BigButton(submitLabel, mode == Mode.Forgot ? DS.GChat : mode == Mode.Register ? DS.GRocket : DS.GPerson, prominent: true, action: Submit);
 
         void Refresh()
         {
@@ -209,15 +209,15 @@ public sealed class AccountPanel : ContentControl
 
         var stack = DS.VStack(14, [head]);
         if (!string.IsNullOrEmpty(License.Email))
-            stack.Children.Add(DS.HStack(6, [DS.Glyph("\uE77B", 12, DS.Secondary), DS.Caption(License.Email, 12)]));
+            stack.Children.Add(DS.HStack(6, [DS.Glyph(DS.GPerson, 12, DS.Secondary), DS.Caption(License.Email, 12)]));
 
         var message = Message();
         if (message is not null) stack.Children.Add(message);
 
         var primary = License.Status is LicenseState.Active
-            ? DS.BigButton(L.T("acct.manage", "Manage Subscription"), "\uE71B", false, License.OpenManageSubscription)
-            : DS.BigButton(L.F("acct.subscribe", "Subscribe — from %@/month", "$2.50"), "\uE7C1", true, License.OpenCheckout);
-        var refresh = DS.BigButton(L.T("acct.refresh", "Refresh"), "\uE895", false, () => License.Refresh());
+            ? DS.BigButton(L.T("acct.manage", "Manage Subscription"), DS.GLink, false, License.OpenManageSubscription)
+            : DS.BigButton(L.F("acct.subscribe", "Subscribe — from %@/month", "$2.50"), DS.GRocket, true, License.OpenCheckout);
+        var refresh = DS.BigButton(L.T("acct.refresh", "Refresh"), DS.GSync, false, () => License.Refresh());
         refresh.Width = 130;
         refresh.Margin = new Thickness(10, 0, 0, 0);
         stack.Children.Add(DS.Row(primary, refresh));
@@ -248,16 +248,16 @@ public sealed class AccountPanel : ContentControl
                 // Rounds partial days up and clamps at zero. With 1.2 days left this shows 2, with
                 // 0.1 it shows 1, and after the end it shows 0.
                 int days = Math.Max(0, (int)Math.Ceiling((t.Ends - DateTimeOffset.UtcNow).TotalDays));
-                return (L.F("acct.trialTitle", "Free trial — %d days left", days), L.F("acct.trialDetail", "Your trial ends on %@. Subscribe any time to keep LayoutFix working.", Fmt(t.Ends)), "\uE7C1", DS.Brand);
+                return (L.F("acct.trialTitle", "Free trial — %d days left", days), L.F("acct.trialDetail", "Your trial ends on %@. Subscribe any time to keep LayoutFix working.", Fmt(t.Ends)), DS.GRocket, DS.Brand);
             }
             case LicenseState.Active a:
                 // A cancelled subscription shows its end date. Otherwise the current period end
                 // (Ends) is shown.
                 if (a.Cancels is { } until)
-                    return (L.F("acct.cancelsTitle", "Subscribed until %@", Fmt(until)), L.F("acct.cancelsDetail", "Your subscription is cancelled and LayoutFix keeps working until %@. To keep it after that, renew in Manage Subscription.", Fmt(until)), "\uE7BA", (DS.Warning, DS.Pink));
-                return (L.T("acct.activeTitle", "Subscribed"), L.F("acct.activeDetailWin", "LayoutFix is active on this computer. Your current period runs until %@.", Fmt(a.Ends)), "\uE930", DS.Green);
+                    return (L.F("acct.cancelsTitle", "Subscribed until %@", Fmt(until)), L.F("acct.cancelsDetail", "Your subscription is cancelled and LayoutFix keeps working until %@. To keep it after that, renew in Manage Subscription.", Fmt(until)), DS.GWarning, (DS.Warning, DS.Pink));
+                return (L.T("acct.activeTitle", "Subscribed"), L.F("acct.activeDetailWin", "LayoutFix is active on this computer. Your current period runs until %@.", Fmt(a.Ends)), DS.GSuccess, DS.Green);
             default:
-                return (L.T("acct.expiredTitle", "Subscription needed"), L.F("acct.expiredDetail", "Your trial or subscription has ended. Subscribe for %@ to turn layout fixing back on.", Pricing.Plans), "\uE7BA", DS.Hot);
+                return (L.T("acct.expiredTitle", "Subscription needed"), L.F("acct.expiredDetail", "Your trial or subscription has ended. Subscribe for %@ to turn layout fixing back on.", Pricing.Plans), DS.GWarning, DS.Hot);
         }
     }
 
@@ -265,8 +265,8 @@ public sealed class AccountPanel : ContentControl
     private UIElement? Message()
     {
         // Only one note is shown, and an error wins over the info text.
-        if (License.LastError is { } err) return Note("\uE7BA", err, DS.Danger);
-        if (info is { } i) return Note("\uE73E", i, DS.Success);
+        if (License.LastError is { } err) return Note(DS.GWarning, err, DS.Danger);
+        if (info is { } i) return Note(DS.GCheck, i, DS.Success);
         return null;
     }
 

@@ -21,7 +21,7 @@ internal static class AiPages
         var s = app.Settings;
         return SettingsPages.Page(
             DS.FeatureHeader(
-                "\uE734", DS.Improve,
+                DS.GSparkle, DS.Improve,
                 L.T("imp.title", "Improve Text"),
                 L.T("imp.intro", "Press the shortcut while editing: the selected text — or the whole field when nothing is selected — is rewritten by the AI service you choose and put back in place."),
                 s.ImproveEnabled,
@@ -99,7 +99,7 @@ internal static class AiPages
 
         return SettingsPages.Page(
             DS.FeatureHeader(
-                "\uE8C1", DS.Translate,
+                DS.GTranslate, DS.Translate,
                 L.T("tr.title", "Translate"),
                 L.T("tr.intro", "Select text you're writing and press the shortcut: it is replaced by its translation, still selected. Press again for the next language; the last press brings back the original. Text you selected on a page or copied is translated onto the clipboard and shown in a small window."),
                 s.TranslateEnabled,
@@ -121,7 +121,7 @@ internal static class AiPages
     /// <summary>How Improve Text and Translate reach the model, plus the way to change it.</summary>
     private static Border ServiceLine(SettingsWindow w, string title, string? detail)
     {
-        var change = DS.BigButton(L.T("ai.change", "AI Service…"), "\uE950", prominent: false, () => w.Show(SettingsPage.AiService), minHeight: 30);
+        var change = DS.BigButton(L.T("ai.change", "AI Service…"), DS.GChip, prominent: false, () => w.Show(SettingsPage.AiService), minHeight: 30);
 
         var lines = new List<UIElement> { DS.Row(DS.Text(title, 13, FontWeights.SemiBold, null, true), change, 12) };
         if (detail is not null) lines.Add(DS.Caption(detail, 11));
@@ -201,7 +201,7 @@ internal static class AiPages
         var keyHint = Hint(LlmProviders.NeedsKey(provider) ? L.T("imp.keyPlaceholder", "Paste your API key") : L.T("imp.keyOptional", "Optional"));
 
         var savedMark = DS.HStack(5,
-            DS.Glyph("\uE72E", 10, DS.B(DS.Success)),
+            DS.Glyph(DS.GLock, 10, DS.B(DS.Success)),
             DS.Text(L.T("imp.keySavedWin", "Saved encrypted for your Windows account"), 11, null, DS.B(DS.Success), false));
         var notSaved = DS.Text(L.T("imp.keyNotSavedWin", "The key wasn't saved. Check that LayoutFix can write to its settings folder."), 11, null, DS.B(DS.Danger), true);
         notSaved.Visibility = Visibility.Collapsed;
@@ -240,7 +240,7 @@ internal static class AiPages
         }
 
         // save is assigned only after SyncKey exists, which is why SyncKey null-checks it.
-        save = DS.BigButton(L.T("imp.saveKey", "Save"), "\uE73E", prominent: false, () => SaveKey(), minHeight: 30);
+        save = DS.BigButton(L.T("imp.saveKey", "Save"), DS.GCheck, prominent: false, () => SaveKey(), minHeight: 30);
         keyBox.PasswordChanged += (_, _) => SyncKey();
         SyncKey();
 
@@ -257,11 +257,11 @@ internal static class AiPages
         //  click with the commit.
         bool testing = false;
         var testText = DS.Text(L.T("imp.test", "Test connection"), 13, FontWeights.SemiBold, null, false);
-        var testLabel = DS.HStack(8, DS.Glyph("\uE945", 13, DS.Primary), testText);
+        var testLabel = DS.HStack(8, DS.Glyph(DS.GBolt, 13, DS.Primary), testText);
         testLabel.HorizontalAlignment = HorizontalAlignment.Left;
         Button? test = null;
         var result = new DockPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        var resultIcon = DS.Glyph("\uE930", 12, DS.B(DS.Success));
+        var resultIcon = DS.Glyph(DS.GSuccess, 12, DS.B(DS.Success));
         resultIcon.VerticalAlignment = VerticalAlignment.Top;
         resultIcon.Margin = new Thickness(0, 2, 6, 0);
         var resultText = DS.Text("", 11.5, null, null, true);
@@ -318,7 +318,7 @@ internal static class AiPages
             }
 
             var brush = DS.B(okMark ? DS.Success : DS.Danger);
-            resultIcon.Text = okMark ? "\uE930" : "\uE7BA";
+            resultIcon.Text = okMark ? DS.GSuccess : DS.GWarning;
             resultIcon.Foreground = brush;
             resultText.Text = message;
             resultText.Foreground = brush;
@@ -360,7 +360,7 @@ internal static class AiPages
     /// <summary>What leaves the machine, stated where you decide to turn the feature on.</summary>
     private static Border PrivacyCard(LlmProvider provider)
     {
-        var tile = DS.IconTile("\uEA18", DS.Green, 28);
+        var tile = DS.IconTile(DS.GShield, DS.Green, 28);
         tile.Margin = new Thickness(0, 0, 12, 0);
         tile.VerticalAlignment = VerticalAlignment.Top;
 

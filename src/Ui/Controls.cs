@@ -30,7 +30,7 @@ public sealed class PowerPill : Button
     /// </summary>
     public PowerPill(TrayState state, Action toggle)
     {
-        glyph = DS.Glyph("\uE7E8", 11, Brushes.White);
+        glyph = DS.Glyph(DS.GPower, 11, Brushes.White);
         label = DS.Text("", 12.5, FontWeights.SemiBold, Brushes.White);
         body = new()
         {
@@ -58,11 +58,11 @@ public sealed class PowerPill : Button
         state = s;
         (string title, string icon, Color color, string tip) = s switch
         {
-            TrayState.Paused => (L.StatusPaused, "\uE7E8", Colors.Gray, L.T("pill.resumeHelp", "Click to turn LayoutFix on")),
-            TrayState.EnterHeld => (L.T("pill.blocked", "Enter held"), "\uE751", DS.Warning, L.T("pill.pauseHelp", "Click to pause LayoutFix")),
-            TrayState.Unavailable => (L.T("pill.unavailable", "Unavailable"), "\uE7BA", DS.Danger, L.StatusNoHook),
-            TrayState.Unlicensed => (L.T("pill.subscribe", "Subscribe"), "\uE7C1", DS.Warning, L.T("pill.accountHelp", "Click to open your LayoutFix account")),
-            _ => (L.StatusActive, "\uE7E8", DS.Success, L.T("pill.pauseHelp", "Click to pause LayoutFix")),
+            TrayState.Paused => (L.StatusPaused, DS.GPower, Colors.Gray, L.T("pill.resumeHelp", "Click to turn LayoutFix on")),
+            TrayState.EnterHeld => (L.T("pill.blocked", "Enter held"), DS.GEnter, DS.Warning, L.T("pill.pauseHelp", "Click to pause LayoutFix")),
+            TrayState.Unavailable => (L.T("pill.unavailable", "Unavailable"), DS.GWarning, DS.Danger, L.StatusNoHook),
+            TrayState.Unlicensed => (L.T("pill.subscribe", "Subscribe"), DS.GRocket, DS.Warning, L.T("pill.accountHelp", "Click to open your LayoutFix account")),
+            _ => (L.StatusActive, DS.GPower, DS.Success, L.T("pill.pauseHelp", "Click to pause LayoutFix")),
         };
         bool paused = s == TrayState.Paused;
         label.Text = title;
@@ -112,7 +112,7 @@ public sealed class HotkeyRecorder : StackPanel
         DS.AutomationName(keyButton, title);
         // Stop runs first so a key press still in flight cannot overwrite the default just
         // applied.
-        Button resetButton = DS.BigButton(L.T("hk.reset", "Reset"), "\uE895", false, () => { Stop(); Apply(defaultValue); }, 30);
+        Button resetButton = DS.BigButton(L.T("hk.reset", "Reset"), DS.GSync, false, () => { Stop(); Apply(defaultValue); }, 30);
         Children.Add(DS.Row(DS.Text(title, 13, null, null, true), DS.HStack(8, keyButton, resetButton)));
         warnings.Margin = new Thickness(0, 4, 0, 0);
         Children.Add(warnings);
@@ -195,7 +195,7 @@ public sealed class HotkeyRecorder : StackPanel
     {
         Brush brush = DS.B(DS.Warning);
         TextBlock message = DS.Text(text, 11.5, null, brush, true);
-        TextBlock icon = DS.Glyph("\uE7BA", 11, brush);
+        TextBlock icon = DS.Glyph(DS.GWarning, 11, brush);
         icon.Margin = new Thickness(0, 2, 6, 0);
         icon.VerticalAlignment = VerticalAlignment.Top;
         var row = new DockPanel();

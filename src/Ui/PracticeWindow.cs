@@ -48,8 +48,8 @@ public sealed class PracticeWindow : Window
         var shortcuts = HStack(10,
             ShortcutChip(Hotkeys.Display(app.Settings.CorrectionHotkey), L.T("panel.convert", "Convert & switch")),
             ShortcutChip(Hotkeys.Display(app.Settings.KeepHotkey), L.T("panel.keep", "Keep as typed")),
-            BigButton(L.T("panel.settings", "Settings"), "\uE713", false, () => app.ShowSettings(SettingsPage.General), 34),
-            BigButton(L.T("panel.about", "About"), "\uE946", false, app.ShowAbout, 34));
+            BigButton(L.T("panel.settings", "Settings"), DS.GSettings, false, () => app.ShowSettings(SettingsPage.General), 34),
+            BigButton(L.T("panel.about", "About"), DS.GInfo, false, app.ShowAbout, 34));
 
         var chat = Field(17);
         chat.BorderBrush = DS.B(DS.BrandBottom, 0.5);
@@ -70,7 +70,7 @@ public sealed class PracticeWindow : Window
         ShowSent();
 
         var chatCard = Card(VStack(12,
-            CardHeader("\uE8BD", DS.Brand, L.T("pr.chat", "Chat box — Enter sends"),
+            CardHeader(DS.GChat, DS.Brand, L.T("pr.chat", "Chat box — Enter sends"),
                 L.T("pr.chatSub", "Try a wrong-layout message, then press Enter")),
             chat,
             SectionLabel(L.T("pr.sent", "Sent messages")),
@@ -80,7 +80,7 @@ public sealed class PracticeWindow : Window
         notes.MinHeight = 80;
         AutomationName(notes, L.T("pr.notes", "Multi-line notes — Enter inserts a line"));
         var notesCard = Card(VStack(12,
-            CardHeader("\uE70B", DS.Hot, L.T("pr.notes", "Multi-line notes — Enter inserts a line"),
+            CardHeader(DS.GNote, DS.Hot, L.T("pr.notes", "Multi-line notes — Enter inserts a line"),
                 L.T("pr.notesSub", "A held Enter never adds a line either")),
             notes), 16);
 
@@ -91,7 +91,7 @@ public sealed class PracticeWindow : Window
         analyzer.TextChanged += (_, _) => Analyze();
         AutomationName(analyzer, L.T("pr.analyzer", "Analyzer — check text without typing it"));
         var analyzerCard = Card(VStack(12,
-            CardHeader("\uE9D9", DS.Sea, L.T("pr.analyzer", "Analyzer — check text without typing it"),
+            CardHeader(DS.GPulse, DS.Sea, L.T("pr.analyzer", "Analyzer — check text without typing it"),
                 L.T("pr.analyzerHelp", "Each word is checked as if typed in the layout its letters come from.")),
             analyzer,
             analysis), 16);
@@ -299,7 +299,7 @@ public sealed class PracticeWindow : Window
         // shown the keyboard-monitoring message.
         if (app.State == TrayState.Unlicensed)
         {
-            var account = BigButton(L.T("menu.accountOpen", "Open Account"), "\uE77B", true,
+            var account = BigButton(L.T("menu.accountOpen", "Open Account"), DS.GPerson, true,
                 () => app.ShowAccount(), 34);
             account.Width = 220;
             account.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -307,7 +307,7 @@ public sealed class PracticeWindow : Window
         }
         else if (app.State == TrayState.Paused)
         {
-            var resume = BigButton(L.MenuResume, "\uE7E8", true, app.TogglePaused, 34);
+            var resume = BigButton(L.MenuResume, DS.GPower, true, app.TogglePaused, 34);
             resume.Width = 220;
             resume.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             column.Children.Add(resume);
@@ -317,7 +317,7 @@ public sealed class PracticeWindow : Window
             column.Children.Add(Caption(
                 L.T("pr.bannerNoHook", "Windows didn't start LayoutFix's keyboard monitoring. Quit LayoutFix and open it again; the diagnostics log has the details."), 12));
         }
-        return Card(HStack(12, IconTile("\uE7BA", Hot, 30), column), 14);
+        return Card(HStack(12, IconTile(DS.GWarning, Hot, 30), column), 14);
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ public static class SettingsPages
                                      IsEnabled = s.SoundEnabled, VerticalAlignment = VerticalAlignment.Center };
         volume.ValueChanged += (_, e) => s.SoundVolume = e.NewValue;
         DS.AutomationName(volume, L.T("set.volume", "Volume"));
-        var test = DS.BigButton(L.T("set.test", "Test"), "\uE768", false, app.PlayAlert, minHeight: 30);
+        var test = DS.BigButton(L.T("set.test", "Test"), DS.GPlay, false, app.PlayAlert, minHeight: 30);
         // The Test button follows the Sound switch too. Both are updated again when the switch
         // changes.
         test.IsEnabled = s.SoundEnabled;
@@ -72,7 +72,7 @@ public static class SettingsPages
                              s.LaunchAtLogin, v => s.LaunchAtLogin = v)),
             DS.Section(null,
                 DS.Row(DS.Caption(AppController.VersionLine, 13),
-                       DS.BigButton(L.T("menu.about", "About LayoutFix"), "\uE946", false, app.ShowAbout, minHeight: 30))),
+                       DS.BigButton(L.T("menu.about", "About LayoutFix"), DS.GInfo, false, app.ShowAbout, minHeight: 30))),
             DS.Section(L.T("set.popups", "Pop-up messages"),
                 DS.SwitchRow(L.T("set.popupsOn", "Show a message next to the text when LayoutFix corrects a word or holds Enter"),
                              s.ShowPopups, v => s.ShowPopups = v),
@@ -120,7 +120,7 @@ public static class SettingsPages
             Updater.Phase.Failed => u.Error ?? L.T("upd.failed", "The update didn't complete."),
             _ => L.F("upd.current", "You have LayoutFix %@.", AppController.Version),
         };
-        var check = DS.BigButton(L.T("upd.checkNow", "Check Now"), "\uE895", false, () => u.Check(manual: true), minHeight: 30);
+        var check = DS.BigButton(L.T("upd.checkNow", "Check Now"), DS.GSync, false, () => u.Check(manual: true), minHeight: 30);
         // Check Now is disabled while a check or a download is already running.
         check.IsEnabled = u.State is not (Updater.Phase.Checking or Updater.Phase.Downloading);
         var status = DS.Row(DS.Text(statusText, 13,
@@ -131,7 +131,7 @@ public static class SettingsPages
         if (u.State is Updater.Phase.Available or Updater.Phase.Ready && u.Available is not null)
         {
             var install = DS.BigButton(L.F("upd.install", "Install %@ and Restart", u.Available.Version),
-                                       "\uE7C1", prominent: true, u.InstallNow, minHeight: 34);
+                                       DS.GRocket, prominent: true, u.InstallNow, minHeight: 34);
             install.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             versionRows.Add(install);
         }
@@ -189,14 +189,14 @@ public static class SettingsPages
         {
             var bar = DS.FlatButton(DS.Row(DS.HStack(10, DS.IconTile(SettingsWindow.Glyph(page), SettingsWindow.Colors(page), 22),
                                                  DS.Text(SettingsWindow.PageTitle(page), 13)),
-                                           DS.Glyph("\uE76C", 11, DS.Secondary)),
+                                           DS.Glyph(DS.GChevron, 11, DS.Secondary)),
                                      Brushes.Transparent, DS.Tint(0.04), () => w.Show(page),
                                      radius: new CornerRadius(8), padding: new Thickness(4, 5, 6, 5));
             DS.AutomationName(bar, SettingsWindow.PageTitle(page));
             more.Children.Add(bar);
         }
         return Page(
-            DS.FeatureHeader("\uE765", DS.Brand, "LayoutFix",
+            DS.FeatureHeader(DS.GKeyboard, DS.Brand, "LayoutFix",
                 L.T("lf.introWin", "Notices words typed in the wrong keyboard layout, corrects them, and holds Enter until they're fixed. Runs entirely on this PC."),
                 s.Enabled, v => s.Enabled = v),
             ShortcutLine(app, w, (L.T("set.hkCorrection", "Correct / switch layout"), s.CorrectionHotkey),
@@ -246,7 +246,7 @@ public static class SettingsPages
 
         var cards = new List<UIElement>
         {
-            DS.FeatureHeader("\uE895", DS.Green, L.T("lang.autoSwitch", "Auto Language Switch"),
+            DS.FeatureHeader(DS.GSync, DS.Green, L.T("lang.autoSwitch", "Auto Language Switch"),
                 L.T("lang.autoSwitchHelp", "When two words in a row had to be converted to the other language, the keyboard switches to that language, so you just keep typing."),
                 s.AutoLanguageSwitch, v => s.AutoLanguageSwitch = v),
         };
@@ -293,7 +293,7 @@ public static class SettingsPages
                 DS.Text(main ? L.T("setup.mainBadge", "Main language") : L.T("setup.secondBadge", "Second language"),
                     11, FontWeights.Medium, main ? DS.B(DS.BrandBottom) : DS.Secondary, false));
             var content = DS.Row(DS.HStack(12, DS.Keycap(DS.LanguageGlyph(lang), main, 46), text),
-                main ? DS.Glyph("\uE930", 18, DS.B(DS.BrandBottom)) : null!);
+                main ? DS.Glyph(DS.GSuccess, 18, DS.B(DS.BrandBottom)) : null!);
             // Either running language can be main. Rebuilding the page relabels the tiles as main
             // and second.
             mainGrid.Children.Add(ChoiceTile(content, main, () => { s.MainLanguage = lang; w.Refresh(); }, L.Language(lang)));
@@ -332,7 +332,7 @@ public static class SettingsPages
         // LanguageLayouts map. A language with no entry in the map gets an empty id, which matches
         // none of the rows below and keeps Switch now disabled.
         string? chosen = lang == "en" ? s.PreferredA : s.LanguageLayouts.TryGetValue(lang, out var p) ? p : "";
-        var switchNow = DS.BigButton(L.T("setup.switchNow", "Switch now"), "\uE8AB", false,
+        var switchNow = DS.BigButton(L.T("setup.switchNow", "Switch now"), DS.GSwitch, false,
                                      () => app.SelectLayout(chosen), minHeight: 30);
         // Switch now is offered only when a layout has been chosen and it is not the one already
         // active.
@@ -340,7 +340,7 @@ public static class SettingsPages
         switchNow.Opacity = switchNow.IsEnabled ? 1.0 : 0.45;
         var title = DS.VStack(1, DS.Text(L.F("setup.layoutFor", "%@ keyboard layout", L.Language(lang)), 14, FontWeights.SemiBold),
                                  DS.Caption(L.T("setup.layoutHelp", "The exact layout LayoutFix converts to and switches to")));
-        var header = DS.Row(DS.HStack(10, DS.IconTile("\uE765", lang != "en" ? DS.Brand : DS.Sea, 30), title), switchNow);
+        var header = DS.Row(DS.HStack(10, DS.IconTile(DS.GKeyboard, lang != "en" ? DS.Brand : DS.Sea, 30), title), switchNow);
         var panel = DS.VStack(10, header);
 
         // When no keyboard for the language is installed, the card explains how to add one instead
@@ -349,7 +349,7 @@ public static class SettingsPages
         {
             panel.Children.Add(DS.Text(L.F("setup.noKeyboardWin", "Add a %@ keyboard to Windows in Settings › Time & language › Language & region, and it appears here.", L.Language(lang)),
                                        11.5, color: DS.B(DS.Warning)));
-            panel.Children.Add(DS.LinkButton(L.T("setup.openLanguageSettings", "Open Language & region settings"), OpenLanguageSettings, "\uE71B"));
+            panel.Children.Add(DS.LinkButton(L.T("setup.openLanguageSettings", "Open Language & region settings"), OpenLanguageSettings, DS.GLink));
         }
         else
         {
@@ -377,7 +377,7 @@ public static class SettingsPages
                 }, badges));
             }
             panel.Children.Add(new Border { Child = list, CornerRadius = new CornerRadius(10), Background = DS.Tint(0.025), Padding = new Thickness(2) });
-            panel.Children.Add(DS.LinkButton(L.T("setup.addMore", "Add another keyboard in Windows Settings"), OpenLanguageSettings, "\uE71B"));
+            panel.Children.Add(DS.LinkButton(L.T("setup.addMore", "Add another keyboard in Windows Settings"), OpenLanguageSettings, DS.GLink));
         }
         return DS.Card(panel);
     }
@@ -439,7 +439,7 @@ public static class SettingsPages
 
         // "Add App": merges the chosen programs into the list and remembers each one's file, since there is no open
         // window to get its name or icon from.
-        var add = DS.BigButton(L.T("set.addApp", "Add App…"), "\uE710", prominent: true,
+        var add = DS.BigButton(L.T("set.addApp", "Add App…"), DS.GAdd, prominent: true,
                                () => { if (AddApps(app)) w.Refresh(); }, minHeight: 34);
         add.Width = 140;
         var list = DS.VStack(10, DS.Row(DS.Caption(L.T("set.appsListHelpWin", "Open apps are listed automatically. Add any other app by choosing its program file (.exe)."), 11.5), add));
@@ -460,7 +460,7 @@ public static class SettingsPages
                                         DS.Caption(L.T("set.protectEnter", "Protect Enter"), 12), enter);
             if (row.Custom)
             {
-                var remove = DS.FlatButton(DS.Glyph("\uE738", 12, DS.Secondary), Brushes.Transparent, DS.Tint(0.06),
+                var remove = DS.FlatButton(DS.Glyph(DS.GRemove, 12, DS.Secondary), Brushes.Transparent, DS.Tint(0.06),
                     () => { s.CustomApps = s.CustomApps.Where(x => x != exe).ToList(); w.Refresh(); },
                     radius: new CornerRadius(6), padding: new Thickness(6));
                 remove.ToolTip = L.T("set.removeApp", "Remove from this list");
@@ -475,7 +475,7 @@ public static class SettingsPages
         return Page(
             DS.Section(L.T("set.appsHelp", "Turn detection or Enter protection off for specific apps"), list),
             DS.Section(L.T("set.adminApps", "Apps run as administrator"),
-                DS.HStack(12, DS.IconTile("\uE7EF", DS.Hot, 28),
+                DS.HStack(12, DS.IconTile(DS.GAdmin, DS.Hot, 28),
                     Sized(DS.Caption(L.T("set.adminAppsHelp", "Windows keeps apps that run as administrator separate from other apps, so typing in them stays exactly as you type it. LayoutFix tells you once when such an app is in front. To fix typing there too, start LayoutFix itself with right-click › Run as administrator."), 12), 520))));
     }
 
@@ -585,7 +585,7 @@ public static class SettingsPages
             catch { }
             icons[path] = image;
         }
-        if (image is null) return DS.IconTile("\uE737", DS.Grey, 26);
+        if (image is null) return DS.IconTile(DS.GApp, DS.Grey, 26);
         return new System.Windows.Controls.Image { Source = image, Width = 26, Height = 26 };
     }
 
@@ -602,7 +602,7 @@ public static class SettingsPages
         if (words.Count == 0) list.Add(DS.Caption(L.T("set.keptEmpty", "No kept words yet."), 13));
         foreach (var (lang, word) in words)
         {
-            var remove = DS.BigButton(L.T("set.remove", "Remove"), "\uE738", false,
+            var remove = DS.BigButton(L.T("set.remove", "Remove"), DS.GRemove, false,
                                       () => { s.RemoveKeptWord(word, lang); w.Refresh(); }, minHeight: 28);
             list.Add(DS.Row(DS.HStack(8, DS.Text(word, 13, null, null, false), DS.Caption(L.Language(lang))), remove));
         }
@@ -622,7 +622,7 @@ public static class SettingsPages
             input.Text = "";
             w.Refresh();
         }
-        var addButton = DS.BigButton(L.T("set.addWord", "Add"), "\uE710", prominent: true, add, minHeight: 30);
+        var addButton = DS.BigButton(L.T("set.addWord", "Add"), DS.GAdd, prominent: true, add, minHeight: 30);
         // The Enter press is marked handled, so it goes no further than adding the words.
         input.KeyDown += (_, e) => { if (e.Key == Key.Return) { e.Handled = true; add(); } };
         DS.AutomationName(input, L.T("set.addWordField", "Word to keep as typed"));

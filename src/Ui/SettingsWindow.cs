@@ -68,17 +68,17 @@ public sealed class SettingsWindow : Window
 
     public static string Glyph(SettingsPage page) => page switch
     {
-        SettingsPage.General => "\uE713",
-        SettingsPage.Account => "\uE77B",
-        SettingsPage.Updates => "\uE895",
+        SettingsPage.General => DS.GSettings,
+        SettingsPage.Account => DS.GPerson,
+        SettingsPage.Updates => DS.GSync,
         SettingsPage.Shortcuts => "\uE92E",
-        SettingsPage.LayoutFix => "\uE765",
-        SettingsPage.Languages => "\uE774",
-        SettingsPage.Enter => "\uE72E",
-        SettingsPage.Apps => "\uE71D",
-        SettingsPage.Improve => "\uE734",
-        SettingsPage.Translate => "\uE8C1",
-        SettingsPage.AiService => "\uE950",
+        SettingsPage.LayoutFix => DS.GKeyboard,
+        SettingsPage.Languages => DS.GGlobe,
+        SettingsPage.Enter => DS.GLock,
+        SettingsPage.Apps => DS.GApps,
+        SettingsPage.Improve => DS.GSparkle,
+        SettingsPage.Translate => DS.GTranslate,
+        SettingsPage.AiService => DS.GChip,
         _ => "\uE82D",
     };
 

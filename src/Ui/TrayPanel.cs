@@ -35,9 +35,9 @@ public sealed class TrayPanel : Window
             DS.ShortcutChip(Hotkeys.Display(app.Settings.KeepHotkey), L.T("panel.keep", "Keep as typed")),
             DS.Caption(L.F("panel.week", "Words fixed in the last 7 days: %d", week), 12),
             DS.HStack(8,
-                Open(L.T("panel.settings", "Settings"), "\uE713", () => app.ShowSettings(SettingsPage.General)),
-                Open(L.T("menu.practice", "Practice Area"), "\uE765", app.ShowPractice),
-                Open(L.T("panel.about", "About"), "\uE946", app.ShowAbout)));
+                Open(L.T("panel.settings", "Settings"), DS.GSettings, () => app.ShowSettings(SettingsPage.General)),
+                Open(L.T("menu.practice", "Practice Area"), DS.GKeyboard, app.ShowPractice),
+                Open(L.T("panel.about", "About"), DS.GInfo, app.ShowAbout)));
         body.Margin = new Thickness(16);
         var header = DS.BrandHeader("LayoutFix", AppController.VersionLine, pill, 40);
         DockPanel.SetDock(header, Dock.Top);

@@ -18,7 +18,7 @@ public static class WhatsNew
         // Entries is kept newest first. An empty Entries would throw here.
         Entry shown = Current ?? Entries[0];
         // The title fills the %@ placeholder with the version, e.g. "What's new in 0.4.14".
-        var content = DS.VStack(10, DS.HStack(8, DS.Glyph("\uE7C1", 13, DS.B(DS.BrandTop)),
+        var content = DS.VStack(10, DS.HStack(8, DS.Glyph(DS.GRocket, 13, DS.B(DS.BrandTop)),
             DS.Text(L.F("new.title", "What's new in %@", shown.Version), 13.5, FontWeights.SemiBold)), Bullets(shown.Items));
         // Every other entry, in list order. So when the running version is older than Entries[0],
         // newer notes also appear under "Earlier versions". Record equality compares Items by
