@@ -139,7 +139,7 @@ public sealed class HotkeyRecorder : StackPanel
             if (hk is null) { Stop(); return; }
             // Only a chord with no modifier at all is turned away here. The saved shortcut stays
             // unchanged.
-            if (hk.Value.Modifiers == LayoutFix.Core.Modifiers.None)
+            if (hk.Value.Modifiers == Modifiers.None)
             {
                 // A bare key cannot be a shortcut: it would just type letters.
                 SystemSounds.Beep.Play();
@@ -239,7 +239,7 @@ public static class HotkeyConflicts
     /// process, then one per layout. An empty list means none. Dictionary keys must match
     /// Hotkeys.Display text, e.g. "Win+Shift+S".
     /// </summary>
-    public static List<string> Conflicts(Hotkey hk, Hotkey? other, IEnumerable<LayoutFix.Windows.WindowsKeyboardLayout> layouts)
+    public static List<string> Conflicts(Hotkey hk, Hotkey? other, IEnumerable<WindowsKeyboardLayout> layouts)
     {
         List<string> found = [];
         // A null other skips the duplicate check.
@@ -250,17 +250,17 @@ public static class HotkeyConflicts
         // whole.
         string key = text[(text.LastIndexOf('+') + 1)..];
         // Only Ctrl alone counts, so Ctrl+Shift+A is not matched against the app list.
-        if (hk.Modifiers == LayoutFix.Core.Modifiers.Ctrl && appShortcuts.TryGetValue(key, out string? app))
+        if (hk.Modifiers == Modifiers.Ctrl && appShortcuts.TryGetValue(key, out string? app))
             found.Add(L.F("conflict.app", "Many apps use %@ to %@. LayoutFix takes it only when it has something to act on.", text, app));
         if (RegisteredElsewhere(hk)) found.Add(L.T("conflict.otherApp", "Registered by another application"));
         // A keyboard whose Ctrl+Alt chord types a character uses AltGr: the key the
         // user presses also arrives as Alt, and a recorded chord may fire mid-typing.
-        if (hk.Modifiers.Contains(LayoutFix.Core.Modifiers.Ctrl) && hk.Modifiers.Contains(LayoutFix.Core.Modifiers.Alt) && !hk.Modifiers.Contains(LayoutFix.Core.Modifiers.Win))
+        if (hk.Modifiers.Contains(Modifiers.Ctrl) && hk.Modifiers.Contains(Modifiers.Alt) && !hk.Modifiers.Contains(Modifiers.Win))
         {
             // & binds before |, so this is Ctrl+Alt, plus Shift when the chord has it: the state
             // AltGr gives the layout. Win is left out.
-            LayoutFix.Core.Modifiers altGr = LayoutFix.Core.Modifiers.Ctrl | LayoutFix.Core.Modifiers.Alt | hk.Modifiers & LayoutFix.Core.Modifiers.Shift;
-            foreach (LayoutFix.Windows.WindowsKeyboardLayout layout in layouts)
+            Modifiers altGr = Modifiers.Ctrl | Modifiers.Alt | hk.Modifiers & Modifiers.Shift;
+            foreach (WindowsKeyboardLayout layout in layouts)
             {
                 // A non-zero dead after Translate means a dead key rather than a typed character,
                 // so that layout is not reported.
@@ -281,21 +281,21 @@ public static class HotkeyConflicts
         // Keys with no scan code, or no virtual key on the current layout, are reported as not
         // registered elsewhere.
         if (KeyPositions.Scan(hk.KeyCode) is not ScanCode scan) return false;
-        uint vk = LayoutFix.Windows.Native.MapVirtualKeyEx(scan.ToMapVirtualKeyCode(), 3, 0); // Scancode -> VK on this layout
+        uint vk = Native.MapVirtualKeyEx(scan.ToMapVirtualKeyCode(), 3, 0); // Scancode -> VK on this layout
         if (vk == 0) return false;
         uint mods = 0x4000; // MOD_NOREPEAT
         // Win32 hotkey bits: MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4, MOD_WIN 8.
-        if (LayoutFix.Core.ModifiersExtensions.Contains(hk.Modifiers, LayoutFix.Core.Modifiers.Alt)) mods |= 0x0001;
-        if (LayoutFix.Core.ModifiersExtensions.Contains(hk.Modifiers, LayoutFix.Core.Modifiers.Ctrl)) mods |= 0x0002;
-        if (LayoutFix.Core.ModifiersExtensions.Contains(hk.Modifiers, LayoutFix.Core.Modifiers.Shift)) mods |= 0x0004;
-        if (LayoutFix.Core.ModifiersExtensions.Contains(hk.Modifiers, LayoutFix.Core.Modifiers.Win)) mods |= 0x0008;
+        if (hk.Modifiers.Contains(Modifiers.Alt)) mods |= 0x0001;
+        if (hk.Modifiers.Contains(Modifiers.Ctrl)) mods |= 0x0002;
+        if (hk.Modifiers.Contains(Modifiers.Shift)) mods |= 0x0004;
+        if (hk.Modifiers.Contains(Modifiers.Win)) mods |= 0x0008;
         const int probeId = 0x4C46;
         // Probes by registering the chord itself with no window. Success means no one holds it.
-        if (LayoutFix.Windows.Native.RegisterHotKey(nint.Zero, probeId, mods, vk))
+        if (Native.RegisterHotKey(nint.Zero, probeId, mods, vk))
         {
             // Released at once so the probe never keeps the chord from LayoutFix or any other
             // process.
-            LayoutFix.Windows.Native.UnregisterHotKey(nint.Zero, probeId);
+            Native.UnregisterHotKey(nint.Zero, probeId);
             return false;
         }
         // Only this error code means another owner. Any other failure reports the chord as not
