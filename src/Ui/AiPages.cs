@@ -174,14 +174,13 @@ internal static class AiPages
         if (provider is LlmProvider.Community or LlmProvider.Ollama)
         {
             address = Field(s.ImproveBaseUrls.TryGetValue(raw, out var a) ? a : "");
-            var box = address;
-            CommitLater(box, v =>
+            CommitLater(address, v =>
             {
                 var all = s.ImproveBaseUrls;
                 all[raw] = v.Trim();
                 s.ImproveBaseUrls = all;
             });
-            DS.AutomationName(box, L.T("imp.baseURL", "Server address"));
+            DS.AutomationName(address, L.T("imp.baseURL", "Server address"));
         }
 
         var keyBox = new PasswordBox
@@ -509,10 +508,10 @@ internal static class AiPages
         hint.Visibility = box.Text.Length is 0 ? Visibility.Visible : Visibility.Collapsed;
         box.TextChanged += (_, _) => hint.Visibility = box.Text.Length is 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        var stack = new Grid();
-        stack.Children.Add(box);
-        stack.Children.Add(hint);
-        return stack;
+        var grid = new Grid();
+        grid.Children.Add(box);
+        grid.Children.Add(hint);
+        return grid;
     }
 
     private static StackPanel Labeled(string label, UIElement field) =>

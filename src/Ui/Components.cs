@@ -89,11 +89,10 @@ public sealed class Switch : ToggleButton
 
     private static ControlTemplate MakeTemplate()
     {
-        var template = new ControlTemplate(typeof(ToggleButton))
+        return new ControlTemplate(typeof(ToggleButton))
         {
             VisualTree = new FrameworkElementFactory(typeof(ContentPresenter))
         };
-        return template;
     }
 
     private void Paint(bool animated)

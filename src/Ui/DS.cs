@@ -570,16 +570,15 @@ public static class DS
             var chip = Text(label, 12.5, on ? FontWeights.SemiBold : FontWeights.Normal,
                 on ? Brushes.White : Primary, wrap: false);
             chip.HorizontalAlignment = HorizontalAlignment.Center;
-            var v = value;
             var button = FlatButton(chip,
                 on ? BrandBrush : Brushes.Transparent,
                 on ? BrandBrush : Tint(0.06),
-                () => { if (enabled) changed(v); },
+                () => { if (enabled) changed(value); },
                 new CornerRadius(8), new Thickness(10, 5, 10, 6));
             AutomationName(button, label);
             wrap.Children.Add(button);
         }
-        var track = new Border
+        return new Border
         {
             Child = wrap,
             Padding = new Thickness(3),
@@ -589,7 +588,6 @@ public static class DS
             BorderThickness = new Thickness(1),
             Opacity = enabled ? 1 : 0.45,
         };
-        return track;
     }
 
     /// <summary>Radio row: accent ring when selected, plain ring otherwise.</summary>
