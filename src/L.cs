@@ -133,7 +133,7 @@ public static class L
     public static (string headline, string? detail) Hud(
         Notice n, string? layoutName, string correctionKey, string keepKey)
     {
-        var m = layoutName ?? T("hud.otherLayout", "the other layout");
+        var layout = layoutName ?? T("hud.otherLayout", "the other layout");
         switch (n)
         {
             // This case must stay above the general Corrected case, or the more general pattern
@@ -144,20 +144,20 @@ public static class L
             case Notice.Corrected c:
                 // With several words there is no single pair to quote, so only the count is shown.
                 var headline = c.Count > 1
-                    ? F("hud.correctedMany", "Corrected to %@ (%d words)", m, c.Count)
-                    : F("hud.corrected", "Corrected to %@: %@ → %@", m, Iso(c.Original), Iso(c.Converted));
+                    ? F("hud.correctedMany", "Corrected to %@ (%d words)", layout, c.Count)
+                    : F("hud.corrected", "Corrected to %@: %@ → %@", layout, Iso(c.Original), Iso(c.Converted));
                 // The detail lines are checked in order: a held Enter outranks a switch, and the
                 // switch hint is the fallback.
                 if (c.ViaEnter)
                     return (headline, T("hud.enterHeld", "Enter was held so you can check it — press Enter again to send."));
                 if (c.DidSwitch)
-                    return (headline, F("hud.switchedTo", "Keyboard switched to %@.", m));
-                return (headline, F("hud.pressToSwitch", "Press %@ to switch to %@.", correctionKey, m));
+                    return (headline, F("hud.switchedTo", "Keyboard switched to %@.", layout));
+                return (headline, F("hud.pressToSwitch", "Press %@ to switch to %@.", correctionKey, layout));
             case Notice.Suggestion s:
-                return (F("hud.suggestion", "Did you mean %@? (%@)", Iso(s.Converted), m),
+                return (F("hud.suggestion", "Did you mean %@? (%@)", Iso(s.Converted), layout),
                         F("hud.suggestionDetail", "%@ was typed. Press %@ to correct and switch.", Iso(s.Original), correctionKey));
             case Notice.Unresolved x:
-                return (F("hud.unresolved", "Possible %@ text: %@ → %@", m, Iso(x.Original), Iso(x.Converted)),
+                return (F("hud.unresolved", "Possible %@ text: %@ → %@", layout, Iso(x.Original), Iso(x.Converted)),
                         x.EnterProtected
                             ? F("hud.unresolvedDetail", "Enter is blocked. %@ corrects · %@ keeps it.", correctionKey, keepKey)
                             : F("hud.unresolvedNoProtect", "%@ corrects · %@ keeps it. Enter protection is off here.", correctionKey, keepKey));
@@ -202,7 +202,7 @@ public static class L
             case Notice.CorrectionFailed f:
                 return (F("hud.failed", "Couldn't confirm the correction of %@", Iso(f.Original)), F("hud.failedDetail", "Enter stays blocked. Fix it, or press %@ to keep it.", keepKey));
             case Notice.Switched _:
-                return (F("hud.switched", "Keyboard: %@", m), null);
+                return (F("hud.switched", "Keyboard: %@", layout), null);
             case Notice.NothingToKeep _:
                 return (T("hud.nothingToKeep", "Nothing to keep"), null);
             case Notice.CannotCorrectHere _:

@@ -189,19 +189,19 @@ internal sealed class TranslateService
         // This timestamp starts the 10-minute window for the next press.
         cycleAt = Environment.TickCount64;
         var name = L.Language(language);
-        var next = cycle is { } cy
+        var hint = cycle is { } cy
             ? L.F("tr.next", "Press %@ again for %@.", Hotkeys.Display(app.Settings.TranslateHotkey), NextLabel(cy))
             : "";
-        var hint = original
+        var title = original
             ? L.F("tr.backTo", "Back to the original (%@)", name)
             : L.F("tr.done", "Translated to %@", name);
 
         // If another app came to the front, a paste would land in the wrong place, so the result
         // goes to the clipboard instead.
         if (target == Target.Selection && TextActions.ForegroundPid() == pid)
-            await Paste(text, hint, next, language);
+            await Paste(text, title, hint, language);
         else
-            ToClipboard(text, hint, next, language);
+            ToClipboard(text, title, hint, language);
     }
 
     async Task Paste(string text, string title, string hint, string language)

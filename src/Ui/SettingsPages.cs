@@ -180,9 +180,9 @@ public static class SettingsPages
     static FrameworkElement LayoutFix(AppController app, SettingsWindow w)
     {
         var s = app.Settings;
-        // helpOpen is true in Auto mode. The two switches that follow the radio rows are enabled
+        // autoCorrect is true in Auto mode. The two switches that follow the radio rows are enabled
         // only then.
-        var helpOpen = s.CorrectionMode == CorrectionMode.AutoCorrect;
+        var autoCorrect = s.CorrectionMode == CorrectionMode.AutoCorrect;
         // A stack of links to the pages it points at.
         var more = DS.VStack(4);
         foreach (var page in new[] { SettingsPage.Languages, SettingsPage.Enter, SettingsPage.Apps, SettingsPage.Words })
@@ -204,13 +204,13 @@ public static class SettingsPages
             DS.Section(L.T("set.correction", "When a layout mistake is likely"),
                 DS.VStack(0,
                     DS.RadioRow(L.T("set.mode.auto", "Correct automatically, then switch with the shortcut"),
-                                helpOpen, () => { s.CorrectionMode = CorrectionMode.AutoCorrect; w.Refresh(); }),
+                                autoCorrect, () => { s.CorrectionMode = CorrectionMode.AutoCorrect; w.Refresh(); }),
                     DS.RadioRow(L.T("set.mode.confirm", "Alert and confirm — the shortcut corrects and switches"),
-                                !helpOpen, () => { s.CorrectionMode = CorrectionMode.AlertAndConfirm; w.Refresh(); })),
+                                !autoCorrect, () => { s.CorrectionMode = CorrectionMode.AlertAndConfirm; w.Refresh(); })),
                 DS.SwitchRow(L.T("set.autoSuggest", "Correct likely matches right away too (recommended — fixes the first word of a sentence)"),
-                             s.AutoCorrectSuggestions, v => s.AutoCorrectSuggestions = v, helpOpen),
+                             s.AutoCorrectSuggestions, v => s.AutoCorrectSuggestions = v, autoCorrect),
                 DS.SwitchRow(L.T("set.autoSwitch", "Switch the keyboard after every correction (even a single word)"),
-                             s.AutoSwitch, v => s.AutoSwitch = v, helpOpen),
+                             s.AutoSwitch, v => s.AutoSwitch = v, autoCorrect),
                 DS.SwitchRow(L.T("set.fixCaps", "Fix Caps Lock and double capitals (tHIS → This, HEllo → Hello)"),
                              s.FixCapitalization, v => s.FixCapitalization = v),
                 DS.Row(DS.Text(L.T("set.sensitivity", "Detection sensitivity"), 13),
@@ -513,7 +513,7 @@ public static class SettingsPages
                 // A path is recorded only when it is new or differs from the stored one.
                 // pathsChanged lets the settings be written once after the loop instead of once
                 // per process.
-                if (path is not null && (!paths.TryGetValue(exe, out var known0) || known0 != path)) { paths[exe] = path; pathsChanged = true; }
+                if (path is not null && (!paths.TryGetValue(exe, out var stored) || stored != path)) { paths[exe] = path; pathsChanged = true; }
                 byExe[exe] = new AppRow(exe, desc ?? exe, path, false);
             }
             catch { }
