@@ -33,7 +33,7 @@ internal sealed class TranslationWindow : Window
         ResizeMode = ResizeMode.NoResize;
         SizeToContent = SizeToContent.WidthAndHeight;
         Title = L.T("tr.title", "Translate");
-        FontFamily = Ui.DS.Font;
+        FontFamily = DS.Font;
 
         // ---- Card ----
         title = DS.Text("", 13, FontWeights.SemiBold, null, true);
